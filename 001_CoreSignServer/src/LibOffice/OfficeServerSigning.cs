@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Packaging;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using Core.SignServer.Common;
+
+namespace Core.SignServer.LibOffice
+{
+    public class OfficeServerSigning
+    {
+        // Method: Sign file with specified certificate
+        public static bool SignFile(string filePath, X509Certificate2 Cert, string signPlaceId = null, string digestAlg = "")
+        {
+            try
+            {
+                using (Package package = Package.Open(filePath, FileMode.Open, FileAccess.ReadWrite))
+                {
+                    List<Uri> partsToSign = new List<Uri>();
+                    List<PackageRelationshipSelector> relationshipsToSign = new List<PackageRelationshipSelector>();
+
+                    foreach (PackageRelationship relationship in package.GetRelationshipsByType(Utils.RT_OfficeDocument))
+                    {
+                        Utils.AddSignableItems(relationship, partsToSign, relationshipsToSign);
+                    }
+
+                    string signatureId = Utils.SignatureID;
+                    // An empty value or "SHA256" selects SHA-256; any other value, including
+                    // "sha256" in lower case, selects SHA-1.
+                    string hashAlg = string.IsNullOrEmpty(digestAlg) || digestAlg == "SHA256"
+                        ? Utils.ManifestHashAlgorithmSha256
+                        : Utils.ManifestHashAlgorithmSha1;
+
+                    XmlDocument signatureXml = CreateSignatureXml(partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId);
+
+                    // Same fixed name as in the remote path, so a server signature replaces a
+                    // remote one and the other way round.
+                    Uri signatureUri = new Uri("/package/services/digital-signature/signature.xml", UriKind.Relative);
+                    if (package.PartExists(signatureUri))
+                    {
+                        package.DeletePart(signatureUri);
+                    }
+
+                    using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
+                    {
+                        // The XML is saved as built, with empty digest and signature values.
+                        signatureXml.Save(stream);
+                    }
+
+                    package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                throw new Exception("SignFile failed: " + ex.Message, ex);
+            }
+        }
+
+        // Method: Create XML signature structure
+        private static XmlDocument CreateSignatureXml(List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId)
+        {
+            // Basic XML structure for digital signature
+            XmlDocument doc = new XmlDocument();
+            // Root element and basic signature structure (parts, certificate, etc.)
+            XmlElement signatureElem = doc.CreateElement("Signature", "http://www.w3.org/2000/09/xmldsig#");
+            // Office looks for this Id when it resolves references to the signature.
+            signatureElem.SetAttribute("Id", signatureID);
+            doc.AppendChild(signatureElem);
+
+            XmlElement signedInfo = doc.CreateElement("SignedInfo", "http://www.w3.org/2000/09/xmldsig#");
+            signatureElem.AppendChild(signedInfo);
+
+            XmlElement canonicalizationMethod = doc.CreateElement("CanonicalizationMethod", "http://www.w3.org/2000/09/xmldsig#");
+            canonicalizationMethod.SetAttribute("Algorithm", "http://www.w3.org/TR/2001/REC-xml-c14n-20010315");
+            signedInfo.AppendChild(canonicalizationMethod);
+
+            XmlElement signatureMethod = doc.CreateElement("SignatureMethod", "http://www.w3.org/2000/09/xmldsig#");
+            signatureMethod.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
+            signedInfo.AppendChild(signatureMethod);
+
+            // References for each part (simplified)
+            foreach (Uri partUri in partsToSign)
+            {
+                XmlElement reference = doc.CreateElement("Reference", "http://www.w3.org/2000/09/xmldsig#");
+                reference.SetAttribute("URI", partUri.ToString());
+
+                XmlElement digestMethod = doc.CreateElement("DigestMethod", "http://www.w3.org/2000/09/xmldsig#");
+                digestMethod.SetAttribute("Algorithm", manifestHashAlgorithm);
+                reference.AppendChild(digestMethod);
+
+                XmlElement digestValue = doc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
+                // Left empty; nothing in this method computes the part digests.
+                digestValue.InnerText = "";
+                reference.AppendChild(digestValue);
+
+                signedInfo.AppendChild(reference);
+            }
+
+            // Signature value
+            XmlElement signatureValue = doc.CreateElement("SignatureValue", "http://www.w3.org/2000/09/xmldsig#");
+            // Left empty; no signing with the certificate's key happens here.
+            signatureValue.InnerText = "";
+            signatureElem.AppendChild(signatureValue);
+
+            // KeyInfo (certificate)
+            XmlElement keyInfo = doc.CreateElement("KeyInfo", "http://www.w3.org/2000/09/xmldsig#");
+            XmlElement x509Data = doc.CreateElement("X509Data", "http://www.w3.org/2000/09/xmldsig#");
+            XmlElement x509Cert = doc.CreateElement("X509Certificate", "http://www.w3.org/2000/09/xmldsig#");
+            // Only the end-entity certificate is embedded, with no chain.
+            x509Cert.InnerText = Convert.ToBase64String(cert.RawData);
+            x509Data.AppendChild(x509Cert);
+            keyInfo.AppendChild(x509Data);
+            signatureElem.AppendChild(keyInfo);
+
+            // Office-specific object
+            if (!string.IsNullOrEmpty(signPlaceId))
+            {
+                // The template path is empty, and CreateOfficeObject loads the template from that
+                // path before using it.
+                var officeObject = Utils.CreateOfficeObject(signatureID, manifestHashAlgorithm, signPlaceId, "");
+                XmlElement objectElem = doc.CreateElement("Object", "http://www.w3.org/2000/09/xmldsig#");
+                // Only the inner content is copied, so the Id that CreateOfficeObject sets on the
+                // data object does not reach this element.
+                objectElem.InnerXml = officeObject.GetXml().InnerXml;
+                signatureElem.AppendChild(objectElem);
+            }
+
+            return doc;
+        }
+    }
+}
