@@ -34,7 +34,7 @@ namespace Core.SignServer.LibOffice
                         ? Utils.ManifestHashAlgorithmSha256
                         : Utils.ManifestHashAlgorithmSha1;
 
-                    XmlDocument signatureXml = CreateSignatureXml(partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId);
+                    XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId);
 
                     // Same fixed name as in the remote path, so a server signature replaces a
                     // remote one and the other way round.
@@ -46,7 +46,7 @@ namespace Core.SignServer.LibOffice
 
                     using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
                     {
-                        // The XML is saved as built, with empty digest and signature values.
+                        // The XML is saved as built, with its digests and signature value filled in.
                         signatureXml.Save(stream);
                     }
 
@@ -61,7 +61,7 @@ namespace Core.SignServer.LibOffice
         }
 
         // Method: Create XML signature structure
-        private static XmlDocument CreateSignatureXml(List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId)
+        private static XmlDocument CreateSignatureXml(Package package, List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId)
         {
             // Basic XML structure for digital signature
             XmlDocument doc = new XmlDocument();
@@ -93,8 +93,12 @@ namespace Core.SignServer.LibOffice
                 reference.AppendChild(digestMethod);
 
                 XmlElement digestValue = doc.CreateElement("DigestValue", "http://www.w3.org/2000/09/xmldsig#");
-                // Left empty; nothing in this method computes the part digests.
-                digestValue.InnerText = "";
+                // The digest of the part's bytes under the manifest hash algorithm.
+                using (HashAlgorithm partHash = (HashAlgorithm)CryptoConfig.CreateFromName(manifestHashAlgorithm))
+                using (Stream partStream = package.GetPart(partUri).GetStream())
+                {
+                    digestValue.InnerText = Convert.ToBase64String(partHash.ComputeHash(partStream));
+                }
                 reference.AppendChild(digestValue);
 
                 signedInfo.AppendChild(reference);
@@ -102,8 +106,16 @@ namespace Core.SignServer.LibOffice
 
             // Signature value
             XmlElement signatureValue = doc.CreateElement("SignatureValue", "http://www.w3.org/2000/09/xmldsig#");
-            // Left empty; no signing with the certificate's key happens here.
-            signatureValue.InnerText = "";
+            // Signed with the certificate's key over the canonical SignedInfo, by its SignatureMethod
+            // (rsa-sha256).
+            XmlDocument signedInfoXml = new XmlDocument();
+            signedInfoXml.LoadXml(signedInfo.OuterXml);
+            XmlDsigC14NTransform c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(signedInfoXml);
+            using (RSA key = cert.GetRSAPrivateKey())
+            {
+                signatureValue.InnerText = Convert.ToBase64String(key.SignData((Stream)c14n.GetOutput(typeof(Stream)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            }
             signatureElem.AppendChild(signatureValue);
 
             // KeyInfo (certificate)
@@ -119,9 +131,9 @@ namespace Core.SignServer.LibOffice
             // Office-specific object
             if (!string.IsNullOrEmpty(signPlaceId))
             {
-                // The template path is empty, and CreateOfficeObject loads the template from that
-                // path before using it.
-                var officeObject = Utils.CreateOfficeObject(signatureID, manifestHashAlgorithm, signPlaceId, "");
+                // The template ships beside the library.
+                var officeObject = Utils.CreateOfficeObject(signatureID, manifestHashAlgorithm, signPlaceId,
+                    Path.Combine(Path.GetDirectoryName(typeof(OfficeServerSigning).Assembly.Location), "OfficeObject.xml"));
                 XmlElement objectElem = doc.CreateElement("Object", "http://www.w3.org/2000/09/xmldsig#");
                 // Only the inner content is copied, so the Id that CreateOfficeObject sets on the
                 // data object does not reach this element.

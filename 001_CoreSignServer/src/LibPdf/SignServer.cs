@@ -71,7 +71,7 @@ namespace Core.SignServer.LibPdf
 
             var sigAlg = cert.SignatureAlgorithm.FriendlyName;
 
-            var hashObject = CreateHash(content, chain, sigInfo, signFieldName, signDate, companyName, hashAlgorithm: "sha1");
+            var hashObject = CreateHash(content, chain, sigInfo, signFieldName, signDate, companyName, hashAlgorithm: sigAlg);
             var data = Convert.FromBase64String(hashObject.HashValue);
 
             byte[] signature = null;
