@@ -114,7 +114,6 @@ namespace sollaVel
 
             // Enable multi-line rows and text wrapping
             gridCertificates.DefaultCellStyle.WrapMode = DataGridViewTriState.True;
-            gridCertificates.AutoResizeRowHeadersWidth(DataGridViewRowHeadersWidthSizeMode.AutoSizeToAllHeaders);
             gridCertificates.DefaultCellStyle.Alignment = DataGridViewContentAlignment.TopLeft;
             // Rows are 60 pixels tall with wrapping on so the long Suggestion text stays readable
             // in its 350-pixel column.

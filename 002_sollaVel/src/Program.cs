@@ -26,6 +26,7 @@ namespace sollaVel
             {
                 // Force the configuration helper to initialize before the UI starts
                 ConfigurationHelper.GetAppSetting("urlCloudCa", "NOT_FOUND");
+                System.Security.Cryptography.CryptoConfig.AddAlgorithm(typeof(RsaPkCs1Sha256SignatureDescription), CONST.ALGO_ID_SIGNATURE_RSA_SHA256);
 
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(false);

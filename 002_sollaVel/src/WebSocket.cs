@@ -44,9 +44,8 @@ namespace sollaVel
 
                 socket.OnMessage = message =>
                 {
-                    TokenSigningSHA2 signTool = new TokenSigningSHA2(
-                        res => socket.Send(res),
-                        hwndParent
+                    TokenSigning signTool = new TokenSigning(
+                        res => socket.Send(res)
                     );
 
                     signTool.OpenStandardStreamIn(message);
