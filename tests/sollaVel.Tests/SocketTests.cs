@@ -1,0 +1,126 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Newtonsoft.Json.Linq;
+using sollaVel.Utils;
+using Xunit;
+
+namespace sollaVel.Tests
+{
+    public class SocketTests
+    {
+        private static string Ask(string message)
+        {
+            using (var socket = new ClientWebSocket())
+            {
+                socket.ConnectAsync(new Uri("ws://127.0.0.1:24393"), CancellationToken.None).Wait();
+                socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
+                var answer = new MemoryStream();
+                var buffer = new byte[8192];
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+                    answer.Write(buffer, 0, result.Count);
+                } while (!result.EndOfMessage);
+                socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
+                return Encoding.UTF8.GetString(answer.ToArray());
+            }
+        }
+
+        [Fact]
+        public void Start_BringsUpTheTrayTheSocketAndTheRunValue()
+        {
+            var console = new StringWriter();
+            var standardOut = Console.Out;
+            Console.SetOut(console);
+
+            var main = App.Main;
+
+            Assert.False(main.Visible);
+            Assert.False(main.ShowInTaskbar);
+            var icon = (NotifyIcon)App.Field(App.Field(main, "notifyIconManager"), "notifyIcon");
+            Assert.True(icon.Visible);
+            Assert.Equal("Công cụ ký số", icon.Text);
+            Assert.Equal("{\"api\": 1,\"nonce\": \"\",\"result\": \"invalid_argument\",\"message\": \"Khong co gia tri.\"}", Ask("{\"nonce\":\"n1\"}"));
+            App.WaitFor(() => console.ToString().Contains("Close!") ? "" : null);
+            Assert.Contains("Open!", console.ToString());
+            Console.SetOut(standardOut);
+            using (var run = Registry.CurrentUser.OpenSubKey(App.RunKey, true))
+            {
+                Assert.Equal(Application.ExecutablePath, run.GetValue("sollaVel"));
+                run.DeleteValue("sollaVel");
+            }
+            ConfigurationHelper.SetAppSetting("AutoRegisterStartup", "false");
+        }
+
+        [Fact]
+        public void TwoClientsAtOnce_EachGetTheirOwnAnswer()
+        {
+            App.Main.GetHashCode();
+
+            var answers = Task.WhenAll(
+                Task.Run(() => Ask("{\"type\":\"SIGN\",\"nonce\":\"a\",\"hashtype\":\"xml\",\"cert\":\"" + Signer.Base64 + "\",\"hash\":\"" + Convert.ToBase64String(new byte[20]) + "\"}")),
+                Task.Run(() => Ask("{\"type\":\"SIGN\",\"nonce\":\"b\",\"hashtype\":\"xml\",\"cert\":\"" + Signer.Base64 + "\",\"hash\":\"" + Convert.ToBase64String(new byte[20]) + "\"}"))).Result;
+
+            Assert.Equal(new[] { "a", "b" }, answers.Select(a => (string)JObject.Parse(a)["nonce"]));
+        }
+
+        [Fact]
+        public void Cert_TheChosenCertificateComesBack_CancelIsUserCancelled()
+        {
+            App.Main.GetHashCode();
+            var cert = Signer.Cert;
+
+            var answer = Task.Run(() => Ask("{\"type\":\"CERT\",\"nonce\":\"n1\"}"));
+            App.OnWindow("Danh sách chứng thư", picker =>
+            {
+                var list = App.Find<ListView>(picker, l => true);
+                list.Items.Cast<ListViewItem>().ToList().ForEach(i => i.Selected = ((X509Certificate2)i.Tag).Thumbprint == cert.Thumbprint);
+                App.ClickButton(picker, "OK");
+            });
+            Assert.Equal("{\"api\": 1,\"nonce\": \"n1\",\"result\": \"ok\",\"cert\":\"" + Signer.Base64 + "\", \"serial\": \"" + cert.SerialNumber + "\"}", answer.Result);
+
+            answer = Task.Run(() => Ask("{\"type\":\"CERT\",\"nonce\":\"n2\"}"));
+            App.OnWindow("Danh sách chứng thư", picker => App.ClickButton(picker, "Cancel"));
+            Assert.Equal("{\"api\": 1,\"nonce\": \"n2\",\"result\": \"user_cancelled\",\"message\": \"Huy ky so.\"}", answer.Result);
+        }
+
+        [Fact]
+        public void Sign_EachSha1DigestIsSignedWithTheStoreKeyOfThatCertificate()
+        {
+            App.Main.GetHashCode();
+            byte[] first = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("first"));
+            byte[] second = SHA1.Create().ComputeHash(Encoding.UTF8.GetBytes("second"));
+            var key = (RSACryptoServiceProvider)Signer.Cert.PublicKey.Key;
+
+            var one = JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s1\",\"hashtype\":\"xml\",\"cert\":\"" + Signer.Base64 + "\",\"hash\":\"" + Convert.ToBase64String(first) + "\"}"));
+            var many = JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s2\",\"hashtype\":\"xml\",\"cert\":\"" + Signer.Base64 + "\",\"hash\":[\"" + Convert.ToBase64String(first) + "\",\"" + Convert.ToBase64String(second) + "\"]}"));
+
+            Assert.Equal("ok", (string)one["result"]);
+            Assert.True(key.VerifyHash(first, CryptoConfig.MapNameToOID("SHA1"), Convert.FromBase64String((string)one["signature"])));
+            var signatures = many["signature"].Select(s => Convert.FromBase64String((string)s)).ToArray();
+            Assert.True(key.VerifyHash(first, CryptoConfig.MapNameToOID("SHA1"), signatures[0]));
+            Assert.True(key.VerifyHash(second, CryptoConfig.MapNameToOID("SHA1"), signatures[1]));
+        }
+
+        [Fact]
+        public void Sign_WithABadCertificate_IsATechnicalError()
+        {
+            App.Main.GetHashCode();
+
+            var answer = JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s3\",\"hashtype\":\"xml\",\"cert\":\"AAAA\",\"hash\":\"" + Convert.ToBase64String(new byte[20]) + "\"}"));
+
+            Assert.Equal("technical_error", (string)answer["result"]);
+            Assert.StartsWith("Loi ky so:", (string)answer["message"]);
+        }
+    }
+}
