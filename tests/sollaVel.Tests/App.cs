@@ -42,7 +42,7 @@ namespace sollaVel.Tests
         private static MainForm Start()
         {
             // As on Windows, where the Run key always exists.
-            Registry.CurrentUser.CreateSubKey(RunKey).Close();
+            Registry.CurrentUser.CreateSubKey(RunKey);
             ConfigurationHelper.SetAppSetting("AutoRegisterStartup", "true");
             UiThread = new Thread(() => typeof(MainForm).Assembly.EntryPoint.Invoke(null, null)) { IsBackground = true };
             UiThread.SetApartmentState(ApartmentState.STA);
@@ -51,12 +51,27 @@ namespace sollaVel.Tests
             // among all the windows it made.
             var windows = (Hashtable)typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd")
                 .GetField("windows", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            return WaitFor(() =>
+            var main = WaitFor(() =>
             {
-                lock (windows.SyncRoot)
-                    return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<MainForm>().FirstOrDefault();
+                try
+                {
+                    return windows.Keys.Cast<IntPtr>().Select(Control.FromHandle).OfType<MainForm>().FirstOrDefault(f => Field(f, "notifyIconManager") != null);
+                }
+                catch (InvalidOperationException)
+                {
+                    return null; // the UI thread added a window meanwhile
+                }
             });
+            // Returns once the UI thread pumps messages, after the rest of the start's own work.
+            main.Invoke(new Action(() => { }));
+            return main;
         }
+
+        /// <summary>
+        /// The Run key, left open: under Mono, closing a handle to a key breaks every other open
+        /// handle to it, the program's own among them.
+        /// </summary>
+        public static RegistryKey Run => Registry.CurrentUser.OpenSubKey(RunKey, true);
 
         public static ContextMenuStrip Tray =>
             ((NotifyIcon)Field(Field(Main, "notifyIconManager"), "notifyIcon")).ContextMenuStrip;
@@ -96,17 +111,34 @@ namespace sollaVel.Tests
             }
         }
 
-        /// <summary>Waits for a shown window with that title and runs the action on its thread.</summary>
-        public static void OnWindow(string title, Action<Form> action)
+        public static Form Window(string title) =>
+            WaitFor(() => Forms().FirstOrDefault(f => f.Visible && f.Text == title));
+
+        /// <summary>Runs the function on the window's thread and returns its result.</summary>
+        public static T On<T>(Control control, Func<T> read) => (T)control.Invoke(read);
+
+        /// <summary>
+        /// Presses the button once the window shows it, without waiting for what the press opens.
+        /// </summary>
+        public static void Press(string title, string button)
         {
-            Form form = WaitFor(() => Forms().FirstOrDefault(f => f.Visible && f.Text == title));
-            form.Invoke(new Action(() => action(form)));
+            Form form = Window(title);
+            Button found = WaitFor(() => On(form, () => Find<Button>(form, b => b.Text == button)));
+            form.BeginInvoke(new Action(found.PerformClick));
+        }
+
+        /// <summary>Closes the message box with that caption and returns its text.</summary>
+        public static string Dismiss(string caption)
+        {
+            Form box = Window(caption);
+            string text = On(box, () => (string)Field(box, "msgbox_text"));
+            box.BeginInvoke(new Action(box.Close));
+            WaitFor(() => Forms().Contains(box) ? null : box);
+            return text;
         }
 
         public static T Find<T>(Control root, Func<T, bool> match) where T : Control =>
             root.Controls.Cast<Control>().Select(c => c is T t && match(t) ? t : Find(c, match)).FirstOrDefault(c => c != null);
-
-        public static void ClickButton(Form form, string text) => Find<Button>(form, b => b.Text == text).PerformClick();
     }
 
     /// <summary>A certificate with its key in the user's My store, put there as a user does it (certmgr).</summary>

@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using sollaVel.Utils;
 using Xunit;
@@ -54,11 +53,8 @@ namespace sollaVel.Tests
             App.WaitFor(() => console.ToString().Contains("Close!") ? "" : null);
             Assert.Contains("Open!", console.ToString());
             Console.SetOut(standardOut);
-            using (var run = Registry.CurrentUser.OpenSubKey(App.RunKey, true))
-            {
-                Assert.Equal(Application.ExecutablePath, run.GetValue("sollaVel"));
-                run.DeleteValue("sollaVel");
-            }
+            Assert.Equal(Application.ExecutablePath, App.Run.GetValue("sollaVel"));
+            App.Run.DeleteValue("sollaVel");
             ConfigurationHelper.SetAppSetting("AutoRegisterStartup", "false");
         }
 
@@ -81,16 +77,14 @@ namespace sollaVel.Tests
             var cert = Signer.Cert;
 
             var answer = Task.Run(() => Ask("{\"type\":\"CERT\",\"nonce\":\"n1\"}"));
-            App.OnWindow("Danh sách chứng thư", picker =>
-            {
-                var list = App.Find<ListView>(picker, l => true);
-                list.Items.Cast<ListViewItem>().ToList().ForEach(i => i.Selected = ((X509Certificate2)i.Tag).Thumbprint == cert.Thumbprint);
-                App.ClickButton(picker, "OK");
-            });
+            var picker = App.Window("Danh sách chứng thư");
+            App.On(picker, () => App.Find<ListView>(picker, l => true).Items.Cast<ListViewItem>()
+                .Select(i => i.Selected = ((X509Certificate2)i.Tag).Thumbprint == cert.Thumbprint).ToList());
+            App.Press("Danh sách chứng thư", "OK");
             Assert.Equal("{\"api\": 1,\"nonce\": \"n1\",\"result\": \"ok\",\"cert\":\"" + Signer.Base64 + "\", \"serial\": \"" + cert.SerialNumber + "\"}", answer.Result);
 
             answer = Task.Run(() => Ask("{\"type\":\"CERT\",\"nonce\":\"n2\"}"));
-            App.OnWindow("Danh sách chứng thư", picker => App.ClickButton(picker, "Cancel"));
+            App.Press("Danh sách chứng thư", "Cancel");
             Assert.Equal("{\"api\": 1,\"nonce\": \"n2\",\"result\": \"user_cancelled\",\"message\": \"Huy ky so.\"}", answer.Result);
         }
 
