@@ -350,11 +350,12 @@ namespace sollaVel.ZALDEZO
 
                 dataId = ((XmlElement)dataNode).GetAttribute("Id");
 
-                // When the data element has no Id, it is given a new GUID so the Reference can
-                // point to it. This changes the document.
+                // When the data element has no Id, it is given one from a new GUID, behind "_" since an
+                // Id must not start with a digit, so the Reference can point to it. This changes the
+                // document.
                 if (dataId == null || dataId.Trim().Length == 0)
                 {
-                    dataId = Guid.NewGuid().ToString();
+                    dataId = "_" + Guid.NewGuid().ToString();
                     ((XmlElement)dataNode).SetAttribute("Id", dataId);
                 }
             }
