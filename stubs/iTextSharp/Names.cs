@@ -55,9 +55,13 @@ namespace com.itextpdf.text.pdf.security
         {
             public IRandomAccessSource CreateSourceView()
             {
+                // Read whole, so that no handle on the file outlives the reader.
                 var view = new RandomAccessFileOrArray(file);
                 view.ReOpen();
-                return new FileSource(view);
+                byte[] bytes = new byte[view.Length];
+                view.ReadFully(bytes);
+                view.Close();
+                return new FileSource(new RandomAccessFileOrArray(bytes));
             }
         }
     }
