@@ -64,23 +64,22 @@ namespace iTextSharp.text.io
         }
     }
 
-    internal class FileSource : IRandomAccessSource
+    internal class ArraySource : IRandomAccessSource
     {
-        private readonly RandomAccessFileOrArray file;
+        private readonly byte[] data;
 
-        public FileSource(RandomAccessFileOrArray file)
+        public ArraySource(byte[] data)
         {
-            this.file = file;
+            this.data = data;
         }
 
-        public long Length => file.Length;
+        public long Length => data.Length;
 
         public int Get(long position, byte[] bytes, int off, int len)
         {
-            if (position >= file.Length)
-                return 0;
-            file.Seek(position);
-            return file.Read(bytes, off, (int)Math.Min(len, file.Length - position));
+            int count = (int)Math.Max(0, Math.Min(len, data.Length - position));
+            Array.Copy(data, position, bytes, off, count);
+            return count;
         }
     }
 

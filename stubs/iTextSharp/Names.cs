@@ -61,7 +61,7 @@ namespace com.itextpdf.text.pdf.security
                 byte[] bytes = new byte[view.Length];
                 view.ReadFully(bytes);
                 view.Close();
-                return new FileSource(new RandomAccessFileOrArray(bytes));
+                return new ArraySource(bytes);
             }
         }
     }
