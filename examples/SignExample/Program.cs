@@ -35,7 +35,7 @@ OfficeServerSigning.SignFile(serverDocx, cert);
 // 4. Office document in two steps: the key holder returns its signature document for the hash.
 string remoteDocx = Output(docx, "-remote-signed");
 File.Copy(docx, remoteDocx, true);
-var docHash = OfficeRemoteSigning.HashFile(certBase64, remoteDocx, null, Output(docx, "-hash") + ".xml", "SHA256");
+var docHash = OfficeRemoteSigning.HashFile(certBase64, remoteDocx, null, Path.ChangeExtension(docx, null) + "-hash.xml", "SHA256");
 var signatureDocument = new XmlDocument();
 var signature = signatureDocument.AppendChild(signatureDocument.CreateElement("Signature", "http://www.w3.org/2000/09/xmldsig#"));
 signature.AppendChild(signatureDocument.CreateElement("SignatureValue", signature.NamespaceURI)).InnerText =

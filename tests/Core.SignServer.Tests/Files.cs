@@ -61,6 +61,19 @@ namespace Core.SignServer.Tests
             return path;
         }
 
+        /// <summary>The text of one page as a reader takes it, the stamp included (poppler's pdftotext).</summary>
+        public static string PageText(string pdf, int page)
+        {
+            using var pdftotext = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"-f {page} -l {page} \"{pdf}\" -")
+            {
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+            });
+            string text = pdftotext.StandardOutput.ReadToEnd();
+            pdftotext.WaitForExit();
+            return text;
+        }
+
         /// <summary>The one signature of a PDF: whether it verifies and covers the whole file.</summary>
         public static (bool verified, bool wholeDocument, string field) Verify(byte[] pdf)
         {

@@ -23,9 +23,22 @@ namespace Core.SignServer.Tests
                 p.GetStream().CopyTo(mem);
                 return mem.ToArray();
             });
-            var xml = new XmlDocument();
+            // Read as a verifier reads it: whitespace kept.
+            var xml = new XmlDocument { PreserveWhitespace = true };
             xml.Load(package.GetPart(SignatureUri).GetStream());
             return xml;
+        }
+
+        private static void AssertSignatureValueVerifies(XmlDocument xml, XmlNamespaceManager ns, X509Certificate2 cert)
+        {
+            var signedInfo = new XmlDocument { PreserveWhitespace = true };
+            signedInfo.LoadXml(xml.SelectSingleNode("//ds:SignedInfo", ns).OuterXml);
+            var c14n = new XmlDsigC14NTransform();
+            c14n.LoadInput(signedInfo);
+            byte[] canonical = ((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray();
+            byte[] signatureValue = Convert.FromBase64String(xml.SelectSingleNode("//ds:SignatureValue", ns).InnerText);
+            using RSA publicKey = cert.GetRSAPublicKey();
+            Assert.True(publicKey.VerifyData(canonical, signatureValue, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }
 
         [Fact]
@@ -46,23 +59,17 @@ namespace Core.SignServer.Tests
                 Assert.Equal("http://www.w3.org/2001/04/xmlenc#sha256", ((XmlElement)reference.SelectSingleNode("ds:DigestMethod", ns)).GetAttribute("Algorithm"));
                 Assert.Equal(Convert.ToBase64String(SHA256.HashData(parts[reference.GetAttribute("URI")])), reference.SelectSingleNode("ds:DigestValue", ns).InnerText);
             }
-            var signedInfo = new XmlDocument();
-            signedInfo.LoadXml(xml.SelectSingleNode("//ds:SignedInfo", ns).OuterXml);
-            var c14n = new XmlDsigC14NTransform();
-            c14n.LoadInput(signedInfo);
-            byte[] canonical = ((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray();
-            byte[] signatureValue = Convert.FromBase64String(xml.SelectSingleNode("//ds:SignatureValue", ns).InnerText);
-            using RSA publicKey = cert.GetRSAPublicKey();
-            Assert.True(publicKey.VerifyData(canonical, signatureValue, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+            AssertSignatureValueVerifies(xml, ns, cert);
             Assert.Null(xml.SelectSingleNode("//ds:Object", ns));
         }
 
         [Fact]
         public void ServerSigning_WithASigningPlaceAndSha1_AddsTheOfficeObjectAndSha1Digests()
         {
+            var cert = Files.Certificate();
             string docx = Files.Docx();
 
-            OfficeServerSigning.SignFile(docx, Files.Certificate(), "place-1", "SHA1");
+            OfficeServerSigning.SignFile(docx, cert, "place-1", "SHA1");
 
             var xml = ReadSignature(docx, out var parts);
             var ns = new XmlNamespaceManager(xml.NameTable);
@@ -72,6 +79,7 @@ namespace Core.SignServer.Tests
             Assert.Equal("http://www.w3.org/2000/09/xmldsig#sha1", xml.SelectSingleNode("//ds:Object//o:ManifestHashAlgorithm", ns).InnerText);
             var reference = (XmlElement)xml.SelectSingleNode("//ds:Reference[@URI='/word/document.xml']", ns);
             Assert.Equal(Convert.ToBase64String(SHA1.HashData(parts["/word/document.xml"])), reference.SelectSingleNode("ds:DigestValue", ns).InnerText);
+            AssertSignatureValueVerifies(xml, ns, cert);
         }
 
         [Fact]

@@ -27,6 +27,11 @@ namespace Core.SignServer.Tests
             Assert.Equal(new[] { 0f, 0f, 200f, 60f }, widget.GetAsArray(PdfName.Rect).ArrayList.Select(n => ((PdfNumber)n).FloatValue));
             var appearance = (PrStream)PdfReader.GetPdfObject(widget.GetAsDict(PdfName.Ap).Get(PdfName.N));
             Assert.NotNull(appearance);
+            string stamp = string.Join(" ", Files.PageText(pdf, 2).Split((char[])null, StringSplitOptions.RemoveEmptyEntries));
+            Assert.Contains("Signature Valid", stamp);
+            Assert.Contains("Ký bởi: Công ty Ví dụ", stamp);
+            Assert.Contains("Ký ngày: " + DateTime.Now.ToString("dd/MM/yyyy"), stamp);
+            Assert.DoesNotContain("Signature Not Verified", stamp);
         }
 
         [Fact]

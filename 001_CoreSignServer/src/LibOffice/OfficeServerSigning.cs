@@ -64,7 +64,8 @@ namespace Core.SignServer.LibOffice
         private static XmlDocument CreateSignatureXml(Package package, List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId)
         {
             // Basic XML structure for digital signature
-            XmlDocument doc = new XmlDocument();
+            // Whitespace is kept, so Save writes the document unindented: the bytes saved are the bytes signed.
+            XmlDocument doc = new XmlDocument { PreserveWhitespace = true };
             // Root element and basic signature structure (parts, certificate, etc.)
             XmlElement signatureElem = doc.CreateElement("Signature", "http://www.w3.org/2000/09/xmldsig#");
             // Office looks for this Id when it resolves references to the signature.

@@ -161,6 +161,9 @@ namespace Core.SignServer.LibPdf
             sap.Reason = sigInfo.reason;
             sap.Contact = sigInfo.contact;
             sap.Location = sigInfo.location;
+            // iText 5 draws only layers n0 and n2 by default; this package needs it said, or it
+            // adds the "?" and "Signature Not Verified" layers to the stamp.
+            sap.Acro6Layers = true;
 
             try
             {
