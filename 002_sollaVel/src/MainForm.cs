@@ -1,12 +1,12 @@
-using System;
 using System.Windows.Forms;
 using sollaVel.Utils;
 
 namespace sollaVel
 {
     /// <summary>
-    /// The program's main window: never shown and not in the taskbar. Once it has a handle it
-    /// brings up the tray icon and the signing socket.
+    /// The program's main window: never shown and not in the taskbar. Its constructor makes its
+    /// handle and brings up the tray icon and the signing socket, so a failure there reaches
+    /// Program.Main's error log.
     /// </summary>
     public class MainForm : Form
     {
@@ -15,22 +15,14 @@ namespace sollaVel
         public MainForm()
         {
             this.ShowInTaskbar = false;
+            CreateHandle();
+            notifyIconManager = new NotifyIconManager(this);
+            WebSocket.Start(Handle);
         }
 
         protected override void SetVisibleCore(bool value)
         {
-            if (!IsHandleCreated)
-            {
-                CreateHandle();
-            }
             base.SetVisibleCore(false);
-        }
-
-        protected override void OnHandleCreated(EventArgs e)
-        {
-            base.OnHandleCreated(e);
-            notifyIconManager = new NotifyIconManager(this);
-            WebSocket.Start(Handle);
         }
     }
 }

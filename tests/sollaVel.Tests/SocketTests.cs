@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
@@ -56,6 +57,17 @@ namespace sollaVel.Tests
             Assert.Equal(Application.ExecutablePath, App.Run.GetValue("sollaVel"));
             App.Run.DeleteValue("sollaVel");
             ConfigurationHelper.SetAppSetting("AutoRegisterStartup", "false");
+
+            // Started without the icon beside the exe, the program ends and logs why.
+            string copy = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            foreach (string file in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory).Where(f => !f.EndsWith(".ico")))
+                File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
+            using (var process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(copy, "sollaVel.exe")}\"") { UseShellExecute = false, RedirectStandardError = true }))
+            {
+                if (!process.WaitForExit(60000))
+                    process.Kill();
+            }
+            Assert.Contains(Path.Combine(copy, "chrome_token_sign.ico"), File.ReadAllText(Path.Combine(copy, "velraRia_ErrorLog.txt")));
         }
 
         [Fact]
