@@ -1,3 +1,6 @@
+using System;
+using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 
 namespace sollaVel
@@ -12,6 +15,8 @@ namespace sollaVel
         public MyCustomApplicationContext()
         {
             notifyIcon = new NotifyIcon();
+            // The same icon as NotifyIconManager's; without one the tray shows nothing.
+            notifyIcon.Icon = new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"chrome_token_sign.ico"));
             notifyIcon.Text = "Công cụ kí số";
             notifyIcon.Visible = true;
             notifyIcon.ShowBalloonTip(1000, "Công cụ ký số", "Đã chạy", ToolTipIcon.None);

@@ -10,7 +10,7 @@ namespace sollaVel
 {
     public class TokenSigning
     {
-        private RSACryptoServiceProvider rsaCryptoService;
+        private RSA rsaCryptoService;
         private String certBase64;
         private String certSerial;
         private String extensionNonce;
@@ -88,6 +88,16 @@ namespace sollaVel
                 {
                     SignXMLData(obj2["hash"].Value<string>());
                 }
+                else
+                {
+                    OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
+                    return 1;
+                }
+            }
+            else
+            {
+                OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
+                return 1;
             }
             return 0;
         }
@@ -96,9 +106,9 @@ namespace sollaVel
         {
             String str1 = "{\"api\": 1,\"nonce\": \"";
             String str2 = "\",\"result\": \"";
-            String str3 = "\"}";
+            String str3 = "}";
 
-            String str = str1 + extensionNonce + str2 + result + "\",\"message\": \"" + msgdata + str3;
+            String str = str1 + extensionNonce + str2 + result + "\",\"message\": " + JsonConvert.ToString(msgdata) + str3;
             
             // Thay thế StandardStreamOut.WriteLine bằng callback
             _responseCallback.Invoke(str);
@@ -180,6 +190,7 @@ namespace sollaVel
         {
             try
             {
+                rsaCryptoService = null;
                 X509Certificate cert = new X509Certificate(Convert.FromBase64String(certBase64Input));
 
                 //Co sau bang mo khoa cua chung thu so su dung can bang tim duoc chung thu so dung
@@ -189,7 +200,7 @@ namespace sollaVel
                 {
                     if (tempcert.GetSerialNumberString().ToUpper().Equals(cert.GetSerialNumberString().ToUpper()))
                     {
-                        rsaCryptoService = (RSACryptoServiceProvider)tempcert.PrivateKey;
+                        rsaCryptoService = tempcert.GetRSAPrivateKey();
                         if (rsaCryptoService != null)
                             break;
                         throw new Exception("Can not find private key");
@@ -197,6 +208,8 @@ namespace sollaVel
                 }
 
                 store.Close();
+                if (rsaCryptoService == null)
+                    throw new Exception("Can not find private key");
             }
             catch (Exception ex)
             {
@@ -219,7 +232,7 @@ namespace sollaVel
 
                     //Ky tren host
                     byte[] data = Convert.FromBase64String(hashString);
-                    var sig = Convert.ToBase64String(rsaCryptoService.SignHash(data, CryptoConfig.MapNameToOID("SHA1")));
+                    var sig = Convert.ToBase64String(rsaCryptoService.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
                     arraySignature.Add(sig);
                 }
 
@@ -242,7 +255,7 @@ namespace sollaVel
 
                 //Ky tren host
                 byte[] data = Convert.FromBase64String(hash);
-                var rs = rsaCryptoService.SignHash(data, CryptoConfig.MapNameToOID("SHA1"));
+                var rs = rsaCryptoService.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
                 OpenStandardMessageStreamOut("\"signature\":\"" + Convert.ToBase64String(rs) + "\", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
 
             }

@@ -1,6 +1,7 @@
 using Fleck;
 using Microsoft.Win32;
 using System;
+using System.Linq;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using sollaVel.Utils;
@@ -34,6 +35,15 @@ namespace sollaVel
             {
                 socket.OnOpen = () =>
                 {
+                    // A browser always names the page's origin: only pages listed in AllowedOrigins
+                    // may drive the signing tool. A local program that names none is let in.
+                    string origin = socket.ConnectionInfo.Origin;
+                    if (!string.IsNullOrEmpty(origin) && !ConfigurationHelper.GetAppSetting("AllowedOrigins")
+                        .Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Contains(origin, StringComparer.OrdinalIgnoreCase))
+                    {
+                        socket.Close();
+                        return;
+                    }
                     System.Console.WriteLine("Open!");
                 };
 

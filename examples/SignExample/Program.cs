@@ -3,7 +3,6 @@
 // Usage: SignExample <file.pdf> <file.docx> <cert.pfx> <password>
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Xml;
 using Core.SignServer.LibOffice;
 using Core.SignServer.LibPdf;
 
@@ -32,16 +31,12 @@ string serverDocx = Output(docx, "-signed");
 File.Copy(docx, serverDocx, true);
 OfficeServerSigning.SignFile(serverDocx, cert);
 
-// 4. Office document in two steps: the key holder returns its signature document for the hash.
+// 4. Office document in two steps: the key holder signs the hash, the signature goes back in.
 string remoteDocx = Output(docx, "-remote-signed");
 File.Copy(docx, remoteDocx, true);
 var docHash = OfficeRemoteSigning.HashFile(certBase64, remoteDocx, null, Path.ChangeExtension(docx, null) + "-hash.xml", "SHA256");
-var signatureDocument = new XmlDocument();
-var signature = signatureDocument.AppendChild(signatureDocument.CreateElement("Signature", "http://www.w3.org/2000/09/xmldsig#"));
-signature.AppendChild(signatureDocument.CreateElement("SignatureValue", signature.NamespaceURI)).InnerText =
-    Convert.ToBase64String(key.SignHash(Convert.FromBase64String(docHash.HashValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-signature.AppendChild(signatureDocument.CreateElement("X509Certificate", signature.NamespaceURI)).InnerText = certBase64;
-OfficeRemoteSigning.SignFile(docHash, certBase64, Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(signatureDocument.OuterXml)), "SHA256");
+byte[] docSignature = key.SignHash(Convert.FromBase64String(docHash.HashValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+OfficeRemoteSigning.SignFile(docHash, certBase64, Convert.ToBase64String(docSignature), "SHA256");
 
 Console.WriteLine("Signed: " + string.Join(", ", Output(pdf, "-signed"), Output(pdf, "-remote-signed"), serverDocx, remoteDocx));
 return 0;

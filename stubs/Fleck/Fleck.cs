@@ -16,14 +16,21 @@ namespace Fleck
         public static LogLevel Level { get; set; }
     }
 
+    public interface IWebSocketConnectionInfo
+    {
+        string Origin { get; }
+    }
+
     public interface IWebSocketConnection
     {
         Action OnOpen { get; set; }
         Action OnClose { get; set; }
         Action<string> OnMessage { get; set; }
         Action<Exception> OnError { get; set; }
+        IWebSocketConnectionInfo ConnectionInfo { get; }
 
         void Send(string message);
+        void Close();
     }
 
     public class WebSocketServer
@@ -42,7 +49,7 @@ namespace Fleck
             server.Start();
         }
 
-        private class Connection : WebSocketBehavior, IWebSocketConnection
+        private class Connection : WebSocketBehavior, IWebSocketConnection, IWebSocketConnectionInfo
         {
             private Action onOpen = () => { };
             private Action onClose = () => { };
@@ -53,10 +60,17 @@ namespace Fleck
             Action IWebSocketConnection.OnClose { get => onClose; set => onClose = value; }
             Action<string> IWebSocketConnection.OnMessage { get => onMessage; set => onMessage = value; }
             Action<Exception> IWebSocketConnection.OnError { get => onError; set => onError = value; }
+            IWebSocketConnectionInfo IWebSocketConnection.ConnectionInfo => this;
+            string IWebSocketConnectionInfo.Origin => Context.Origin;
 
             void IWebSocketConnection.Send(string message)
             {
                 Send(message);
+            }
+
+            void IWebSocketConnection.Close()
+            {
+                Context.WebSocket.Close();
             }
 
             protected override void OnOpen()

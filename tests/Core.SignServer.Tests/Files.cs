@@ -7,19 +7,19 @@ using iTextSharp.text.pdf;
 namespace Core.SignServer.Tests
 {
     /// <summary>
-    /// Makes the inputs a caller has: a self-signed sha256RSA certificate with its key, a PDF and a
+    /// Makes the inputs a caller has: a self-signed certificate (sha256RSA unless said) with its key, a PDF and a
     /// .docx.
     /// </summary>
     static class Files
     {
-        public static X509Certificate2 Certificate(DateTime notBefore, DateTime notAfter)
+        public static X509Certificate2 Certificate(DateTime notBefore, DateTime notAfter, string hash = "SHA256")
         {
             using RSA key = RSA.Create(2048);
-            var request = new CertificateRequest("CN=Nguyen Van A, O=Test Co", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            var request = new CertificateRequest("CN=Nguyen Van A, O=Test Co", key, new HashAlgorithmName(hash), RSASignaturePadding.Pkcs1);
             return request.CreateSelfSigned(notBefore, notAfter);
         }
 
-        public static X509Certificate2 Certificate() => Certificate(DateTime.Now.AddDays(-1), DateTime.Now.AddYears(1));
+        public static X509Certificate2 Certificate(string hash = "SHA256") => Certificate(DateTime.Now.AddDays(-1), DateTime.Now.AddYears(1), hash);
 
         public static string Pdf(int pages = 2)
         {

@@ -2,7 +2,6 @@ using System.IO.Packaging;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
-using System.Text;
 using System.Xml;
 using Core.SignServer.LibOffice;
 using Xunit;
@@ -83,7 +82,7 @@ namespace Core.SignServer.Tests
         }
 
         [Fact]
-        public void RemoteSigning_HashesTheMainPartAndWritesTheSignersDocument()
+        public void RemoteSigning_HashesASignedInfoOverEveryPart_AndWritesTheSignatureWithIt()
         {
             var cert = Files.Certificate();
             string certBase64 = Convert.ToBase64String(cert.RawData);
@@ -97,11 +96,19 @@ namespace Core.SignServer.Tests
             Assert.Equal(hash.HashValue, saved.SelectSingleNode("/SignatureInfo/Hash").InnerText);
             Assert.Equal(certBase64, saved.SelectSingleNode("/SignatureInfo/Certificate").InnerText);
 
-            string signatureDocument = "<Signature xmlns=\"" + Dsig + "\"><SignatureValue>AA==</SignatureValue></Signature>";
-            Assert.True(OfficeRemoteSigning.SignFile(hash, certBase64, Convert.ToBase64String(Encoding.UTF8.GetBytes(signatureDocument)), "SHA256"));
+            using RSA key = cert.GetRSAPrivateKey();
+            byte[] signature = key.SignHash(Convert.FromBase64String(hash.HashValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            Assert.True(OfficeRemoteSigning.SignFile(hash, certBase64, Convert.ToBase64String(signature), "SHA256"));
 
-            Assert.Equal(signatureDocument, ReadSignature(docx, out var parts).OuterXml);
-            Assert.Equal(Convert.ToBase64String(SHA256.HashData(parts["/word/document.xml"])), hash.HashValue);
+            var xml = ReadSignature(docx, out var parts);
+            var ns = new XmlNamespaceManager(xml.NameTable);
+            ns.AddNamespace("ds", Dsig);
+            var references = xml.SelectNodes("//ds:SignedInfo/ds:Reference", ns).Cast<XmlElement>().ToList();
+            Assert.Equal(new[] { "/word/document.xml", "/word/styles.xml" }, references.Select(r => r.GetAttribute("URI")));
+            Assert.All(references, r => Assert.Equal(Convert.ToBase64String(SHA256.HashData(parts[r.GetAttribute("URI")])), r.SelectSingleNode("ds:DigestValue", ns).InnerText));
+            Assert.Equal(Convert.ToBase64String(signature), xml.SelectSingleNode("//ds:SignatureValue", ns).InnerText);
+            Assert.Equal(certBase64, xml.SelectSingleNode("//ds:KeyInfo/ds:X509Data/ds:X509Certificate", ns).InnerText);
+            AssertSignatureValueVerifies(xml, ns, cert);
             Assert.Throws<Exception>(() => OfficeRemoteSigning.SignFile(new object(), certBase64, "AA==", "SHA256"));
         }
     }

@@ -34,16 +34,19 @@ namespace Core.SignServer.Tests
             Assert.DoesNotContain("Signature Not Verified", stamp);
         }
 
-        [Fact]
-        public void SignFile_FromBytes_SignsWithTheCertificatesSha256()
+        [Theory]
+        [InlineData("SHA256")]
+        [InlineData("SHA384")]
+        [InlineData("SHA512")]
+        public void SignFile_FromBytes_SignsWithTheCertificatesHash(string hash)
         {
-            var cert = Files.Certificate();
+            var cert = Files.Certificate(hash);
 
             var signed = PdfSigner.SignFile(File.ReadAllBytes(Files.Pdf()), cert, new SignatureInfo(), "Sig", DateTime.Now, "KH");
 
             var (verified, wholeDocument, _) = Files.Verify(signed.Content);
             Assert.True(verified && wholeDocument);
-            Assert.Equal("SHA256", new PdfReader(signed.Content).AcroFields.VerifySignature("Sig").GetHashAlgorithm());
+            Assert.Equal(hash, new PdfReader(signed.Content).AcroFields.VerifySignature("Sig").GetHashAlgorithm());
         }
 
         [Fact]

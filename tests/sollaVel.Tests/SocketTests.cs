@@ -17,10 +17,13 @@ namespace sollaVel.Tests
 {
     public class SocketTests
     {
-        private static string Ask(string message)
+        /// <summary>The answer to one message, or null when the program closes the socket instead.</summary>
+        private static string Ask(string message, string origin = null)
         {
             using (var socket = new ClientWebSocket())
             {
+                if (origin != null)
+                    socket.Options.SetRequestHeader("Origin", origin);
                 socket.ConnectAsync(new Uri("ws://127.0.0.1:24393"), CancellationToken.None).Wait();
                 socket.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(message)), WebSocketMessageType.Text, true, CancellationToken.None).Wait();
                 var answer = new MemoryStream();
@@ -28,7 +31,9 @@ namespace sollaVel.Tests
                 WebSocketReceiveResult result;
                 do
                 {
-                    result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None).Result;
+                    result = socket.ReceiveAsync(new ArraySegment<byte>(buffer), new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token).Result;
+                    if (result.MessageType == WebSocketMessageType.Close)
+                        return null;
                     answer.Write(buffer, 0, result.Count);
                 } while (!result.EndOfMessage);
                 socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).Wait();
@@ -68,6 +73,24 @@ namespace sollaVel.Tests
                     process.Kill();
             }
             Assert.Contains(Path.Combine(copy, "chrome_token_sign.ico"), File.ReadAllText(Path.Combine(copy, "velraRia_ErrorLog.txt")));
+        }
+
+        [Fact]
+        public void APage_IsAnsweredOnlyFromAnAllowedOrigin()
+        {
+            App.Main.GetHashCode();
+            string answer = "{\"api\": 1,\"nonce\": \"\",\"result\": \"invalid_argument\",\"message\": \"Khong co gia tri.\"}";
+
+            Assert.Null(Ask("{\"nonce\":\"o1\"}", "https://other.example"));
+            ConfigurationHelper.SetAppSetting("AllowedOrigins", "https://sign.example");
+            try
+            {
+                Assert.Equal(answer, Ask("{\"nonce\":\"o2\"}", "https://sign.example"));
+            }
+            finally
+            {
+                ConfigurationHelper.SetAppSetting("AllowedOrigins", "");
+            }
         }
 
         [Fact]
@@ -119,14 +142,22 @@ namespace sollaVel.Tests
         }
 
         [Fact]
-        public void Sign_WithABadCertificate_IsATechnicalError()
+        public void Sign_WhatItCannotSign_IsAnsweredWithTheError()
         {
             App.Main.GetHashCode();
+            Func<string, string, string, JObject> sign = (hashtype, cert, hash) =>
+                JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s3\",\"hashtype\":\"" + hashtype + "\",\"cert\":\"" + cert + "\",\"hash\":" + hash + "}"));
+            string digest = "\"" + Convert.ToBase64String(new byte[20]) + "\"";
+            var roots = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
+            roots.Open(OpenFlags.ReadOnly);
+            string notInMyStore = Convert.ToBase64String(roots.Certificates[0].RawData);
 
-            var answer = JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s3\",\"hashtype\":\"xml\",\"cert\":\"AAAA\",\"hash\":\"" + Convert.ToBase64String(new byte[20]) + "\"}"));
-
+            var answer = sign("xml", "AAAA", digest);
             Assert.Equal("technical_error", (string)answer["result"]);
             Assert.StartsWith("Loi ky so:", (string)answer["message"]);
+            Assert.Equal("Loi ky so:Can not find private key", (string)sign("xml", notInMyStore, digest)["message"]);
+            Assert.Equal("invalid_argument", (string)sign("pdf", Signer.Base64, digest)["result"]);
+            Assert.Equal("invalid_argument", (string)sign("xml", Signer.Base64, "1")["result"]);
         }
     }
 }

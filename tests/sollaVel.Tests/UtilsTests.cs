@@ -85,12 +85,19 @@ namespace sollaVel.Tests
             var disallowed = new X509Store(StoreName.Disallowed, StoreLocation.CurrentUser);
             disallowed.Open(OpenFlags.ReadWrite);
             disallowed.Add(cert);
+            var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
             try
             {
+                Assert.Equal(VerifyCert.CertificateStatus.Revoked, VerifyCert.VerifyCRL(cert));
+                // Trusted too, so its chain builds with no status entry.
+                roots.Add(cert);
                 Assert.Equal(VerifyCert.CertificateStatus.Revoked, VerifyCert.VerifyCRL(cert));
             }
             finally
             {
+                roots.Remove(cert);
+                roots.Close();
                 disallowed.Remove(cert);
                 disallowed.Close();
             }

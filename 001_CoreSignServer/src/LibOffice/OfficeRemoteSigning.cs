@@ -30,15 +30,14 @@ namespace Core.SignServer.LibOffice
                     }
 
                     var result = new Dictionary<string, byte[]>();
-                    using (MemoryStream mem = new MemoryStream())
+                    // The digest of the canonical SignedInfo over every part (SHA-256, for its
+                    // rsa-sha256 SignatureMethod); digestAlg picks the part digests, as on the server.
+                    OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo =>
                     {
-                        package.GetPart(partsToSign[0]).GetStream().CopyTo(mem);
-                        // SHA-256 is always used here, whatever digestAlg says, giving a 32-byte
-                        // digest.
-                        byte[] hash = SHA256.Create().ComputeHash(mem.ToArray());
                         // Callers look the digest up under the key "hash".
-                        result.Add("hash", hash);
-                    }
+                        result.Add("hash", SHA256.HashData(signedInfo));
+                        return new byte[0];
+                    });
                     return result;
                 }
             }
@@ -57,19 +56,32 @@ namespace Core.SignServer.LibOffice
             {
                 using (Package package = Package.Open(filePath, FileMode.Open, FileAccess.ReadWrite))
                 {
+                    List<Uri> partsToSign = new List<Uri>();
+                    List<PackageRelationshipSelector> relationshipsToSign = new List<PackageRelationshipSelector>();
+                    foreach (PackageRelationship relationship in package.GetRelationshipsByType(Utils.RT_OfficeDocument))
+                    {
+                        Utils.AddSignableItems(relationship, partsToSign, relationshipsToSign);
+                    }
+
+                    // The SignedInfo that PreSign hashed, with the remote signer's signature as its value.
+                    XmlDocument signatureXml = OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo => signature);
+
                     // Fixed part name, so each signing replaces the previous signature rather than
                     // adding another one.
                     Uri signatureUri = new Uri("/package/services/digital-signature/signature.xml", UriKind.Relative);
                     if (package.PartExists(signatureUri))
                     {
                         package.DeletePart(signatureUri);
+                        // The relationship to the old part goes with it, so a re-sign leaves one.
+                        foreach (PackageRelationship old in package.GetRelationships().Where(r => r.TargetUri == signatureUri).ToList())
+                        {
+                            package.DeleteRelationship(old.Id);
+                        }
                     }
 
-                    // The bytes from the remote signer are written as the whole signature part, so
-                    // they must already be a complete XML signature document.
                     using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
                     {
-                        stream.Write(signature, 0, signature.Length);
+                        signatureXml.Save(stream);
                     }
 
                     package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
@@ -117,8 +129,8 @@ namespace Core.SignServer.LibOffice
                 X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(certBase64));
                 List<X509Certificate2> chain = new List<X509Certificate2> { cert };
 
-                // The certificate and digestAlg are passed through; the digest itself does not
-                // depend on them.
+                // The digest depends on digestAlg, which picks the part digests, but not on the
+                // certificate, which goes only into KeyInfo.
                 var result = PreSign(filePath, chain, signPlaceId, digestAlg);
                 HashObject hashObj = new HashObject
                 {
@@ -140,6 +152,14 @@ namespace Core.SignServer.LibOffice
             {
                 throw new Exception("HashFile failed: " + ex.Message, ex);
             }
+        }
+
+        // As on the server: an empty value or "SHA256" selects SHA-256, any other value SHA-1.
+        private static string ManifestHashAlgorithm(string digestAlg)
+        {
+            return string.IsNullOrEmpty(digestAlg) || digestAlg == "SHA256"
+                ? Utils.ManifestHashAlgorithmSha256
+                : Utils.ManifestHashAlgorithmSha1;
         }
 
         // Optional: Save HashObject and certificate info to XML

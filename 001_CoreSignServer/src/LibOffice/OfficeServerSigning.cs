@@ -34,7 +34,13 @@ namespace Core.SignServer.LibOffice
                         ? Utils.ManifestHashAlgorithmSha256
                         : Utils.ManifestHashAlgorithmSha1;
 
-                    XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId);
+                    XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId, signedInfo =>
+                    {
+                        using (RSA key = Cert.GetRSAPrivateKey())
+                        {
+                            return key.SignData(signedInfo, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                        }
+                    });
 
                     // Same fixed name as in the remote path, so a server signature replaces a
                     // remote one and the other way round.
@@ -42,6 +48,11 @@ namespace Core.SignServer.LibOffice
                     if (package.PartExists(signatureUri))
                     {
                         package.DeletePart(signatureUri);
+                        // The relationship to the old part goes with it, so a re-sign leaves one.
+                        foreach (PackageRelationship old in package.GetRelationships().Where(r => r.TargetUri == signatureUri).ToList())
+                        {
+                            package.DeleteRelationship(old.Id);
+                        }
                     }
 
                     using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
@@ -60,8 +71,10 @@ namespace Core.SignServer.LibOffice
             }
         }
 
-        // Method: Create XML signature structure
-        private static XmlDocument CreateSignatureXml(Package package, List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId)
+        // Method: Create XML signature structure; sign turns the canonical SignedInfo into the
+        // signature value (rsa-sha256), here with the certificate's key, in OfficeRemoteSigning by
+        // whoever holds it.
+        internal static XmlDocument CreateSignatureXml(Package package, List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId, Func<byte[], byte[]> sign)
         {
             // Basic XML structure for digital signature
             // Whitespace is kept, so Save writes the document unindented: the bytes saved are the bytes signed.
@@ -107,16 +120,12 @@ namespace Core.SignServer.LibOffice
 
             // Signature value
             XmlElement signatureValue = doc.CreateElement("SignatureValue", "http://www.w3.org/2000/09/xmldsig#");
-            // Signed with the certificate's key over the canonical SignedInfo, by its SignatureMethod
-            // (rsa-sha256).
+            // Signed over the canonical SignedInfo, by its SignatureMethod (rsa-sha256).
             XmlDocument signedInfoXml = new XmlDocument();
             signedInfoXml.LoadXml(signedInfo.OuterXml);
             XmlDsigC14NTransform c14n = new XmlDsigC14NTransform();
             c14n.LoadInput(signedInfoXml);
-            using (RSA key = cert.GetRSAPrivateKey())
-            {
-                signatureValue.InnerText = Convert.ToBase64String(key.SignData((Stream)c14n.GetOutput(typeof(Stream)), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
-            }
+            signatureValue.InnerText = Convert.ToBase64String(sign(((MemoryStream)c14n.GetOutput(typeof(Stream))).ToArray()));
             signatureElem.AppendChild(signatureValue);
 
             // KeyInfo (certificate)

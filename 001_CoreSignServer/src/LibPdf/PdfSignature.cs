@@ -56,6 +56,11 @@ namespace Core.SignServer.LibPdf
                         _hashAlgorithmName = "SHA512";
                         _hashAlgorithm = SHA512.Create();
                     }
+                    else if (sigAlg.Contains("sha384"))
+                    {
+                        _hashAlgorithmName = "SHA384";
+                        _hashAlgorithm = SHA384.Create();
+                    }
                     else
                     {
                         _hashAlgorithmName = "SHA1";
@@ -83,6 +88,12 @@ namespace Core.SignServer.LibPdf
                 {
                     _hashAlgorithmName = "SHA512";
                     _hashAlgorithm = SHA512.Create();
+                    return;
+                }
+                else if (hashName.Contains("sha384"))
+                {
+                    _hashAlgorithmName = "SHA384";
+                    _hashAlgorithm = SHA384.Create();
                     return;
                 }
                 _hashAlgorithmName = "SHA1";
@@ -171,6 +182,8 @@ namespace Core.SignServer.LibPdf
             }
             catch(ArgumentException e)
             {
+                reader.Close();
+                _tempFs.Close();
                 throw new DuplicateSignatureException(e);
             }
 
@@ -260,7 +273,10 @@ namespace Core.SignServer.LibPdf
 
             PdfDictionary VerifyField = reader.AcroFields.GetSignatureDictionary(fieldName);
             if (VerifyField == null)
+            {
+                reader.Close();
                 throw new Exception("No field");
+            }
 
             #region Setting reference parameter
             PdfArray b = VerifyField.GetAsArray(PdfName.BYTERANGE);
@@ -269,7 +285,10 @@ namespace Core.SignServer.LibPdf
 
             #region Improve
             if (b.Size != 4 || gaps[0] != 0)
+            {
+                reader.Close();
                 throw new Exception("PreSign: Single exclusion space supported");
+            }
             IList<Org.BouncyCastle.X509.X509Certificate> chainCer = new List<Org.BouncyCastle.X509.X509Certificate>();
 
             Org.BouncyCastle.X509.X509CertificateParser cp = new Org.BouncyCastle.X509.X509CertificateParser();
@@ -387,6 +406,8 @@ namespace Core.SignServer.LibPdf
                     return "sha1";
                 case 32: //sha256
                     return "sha256";
+                case 48: //sha384
+                    return "sha384";
                 case 64: //sha512
                     return "sha512";
                 default: //sha1

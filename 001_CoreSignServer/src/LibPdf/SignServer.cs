@@ -38,17 +38,14 @@ namespace Core.SignServer.LibPdf
             {
                 using RSA rsa = cert.GetRSAPrivateKey();
 
-                if (sigAlg.Contains("sha256"))
-                {
-                    signature = rsa.SignHash(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                } else
-                {
-                    signature = rsa.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
-                }
+                // The hash is signed as the algorithm that made it.
+                signature = rsa.SignHash(data, new HashAlgorithmName(hashObject.HashAlgorithm), RSASignaturePadding.Pkcs1);
             } catch (Exception e)
             {
                 try
                 {
+                    File.Delete(GetTempFilePath(hashObject.RandomID, ".pdf"));
+                    File.Delete(GetTempFilePath(hashObject.RandomID, ".json"));
                     sigAlg = "sha1";
                     hashObject = CreateHash(sourcePath, chain, sigInfo, signFieldName, signDate, companyName, hashAlgorithm: sigAlg);
                     data = Convert.FromBase64String(hashObject.HashValue);
@@ -78,13 +75,8 @@ namespace Core.SignServer.LibPdf
 
             //get private RSA key
             using RSA rsa = cert.GetRSAPrivateKey();
-            if (sigAlg.Contains("sha256"))
-            {
-                signature = rsa.SignHash(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            } else
-            {
-                signature = rsa.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
-            }
+            // The hash is signed as the algorithm that made it.
+            signature = rsa.SignHash(data, new HashAlgorithmName(hashObject.HashAlgorithm), RSASignaturePadding.Pkcs1);
 
             //Result
             return InsertSignature(hashObject.RandomID, signature);
@@ -260,7 +252,7 @@ namespace Core.SignServer.LibPdf
                 File.Delete(jsonPath);
             } catch (Exception e)
             {
-                throw new Exception("Cannot delete temporary files");
+                // The document is signed all the same; a temporary file left behind does not undo that.
             }
 
             return result;

@@ -55,7 +55,9 @@ namespace sollaVel.Utils
                 using (FileStream InFile = fi.OpenRead())
                 {
                     string CurFile = fi.FullName;
-                    using (FileStream OutFile = File.Create(CurFile.Remove(CurFile.Length - fi.Extension.Length)))
+                    string OutPath = CurFile.Remove(CurFile.Length - fi.Extension.Length);
+                    // Decompressed in memory first, so a file that is not gzip leaves the target as it was.
+                    using (MemoryStream OutFile = new MemoryStream())
                     {
                         using (GZipStream Decompress = new GZipStream(InFile, CompressionMode.Decompress))
                         {
@@ -67,7 +69,8 @@ namespace sollaVel.Utils
                                 OutFile.Write(buffer, 0, numRead);
                             }
 
-                            return OutFile.Name;
+                            File.WriteAllBytes(OutPath, OutFile.ToArray());
+                            return OutPath;
                         }
                     }
                 }

@@ -60,7 +60,12 @@ namespace sollaVel.Utils
             var separatorItem = new ToolStripSeparator();
 
             var closeItem = new ToolStripMenuItem("Đóng ứng dụng");
-            closeItem.Click += (s, e) => Application.Exit();
+            closeItem.Click += (s, e) =>
+            {
+                // Removed from the notification area before the program ends.
+                notifyIcon.Dispose();
+                Application.Exit();
+            };
 
             // Add items to context menu
             notifyIconContextMenu.Items.Add(startupStatusItem);
@@ -89,7 +94,7 @@ namespace sollaVel.Utils
 
         private void ShowStartupConfigForm()
         {
-            var startupForm = new StartupConfigForm();
+            using var startupForm = new StartupConfigForm();
             startupForm.ShowDialog(this.mainForm);
         }
 
@@ -128,7 +133,7 @@ namespace sollaVel.Utils
 
         private void ShowClusterConfigForm()
         {
-            var clusterForm = new ClusterConfigForm();
+            using var clusterForm = new ClusterConfigForm();
             clusterForm.ShowDialog(this.mainForm);
         }
 
@@ -136,7 +141,7 @@ namespace sollaVel.Utils
         {
             try
             {
-                var diagnosticForm = new CertificateDiagnosticForm();
+                using var diagnosticForm = new CertificateDiagnosticForm();
                 diagnosticForm.ShowDialog(this.mainForm);
             }
             catch (Exception ex)
@@ -147,6 +152,8 @@ namespace sollaVel.Utils
 
         private void UpdateStartupStatusMenu()
         {
+            // The glyph of the last opening is replaced below.
+            startupStatusItem.Image?.Dispose();
             if (WebSocket.IsStartupRegistered())
             {
                 startupStatusItem.Text = "Đã đăng ký khởi động cùng Windows";

@@ -87,9 +87,9 @@ namespace sollaVel.Utils
             else
             {
                 // Only reached when Verify() fails or the cert is in Disallowed. The checks run in
-                // order: empty status → Good, Disallowed or revoked → Revoked, cyclic or unknown →
-                // Unknown, anything else → Fail.
-                if (arrstatus.Length == 0)
+                // order: empty status and not Disallowed → Good, Disallowed or revoked → Revoked,
+                // cyclic or unknown → Unknown, anything else → Fail.
+                if (arrstatus.Length == 0 && !isExist)
                     return CertificateStatus.Good;
 
                 if (isExist || in_vietnam_ra)
