@@ -73,18 +73,18 @@ namespace sollaVel
                 return 0;
             }
 
-            String str3 = obj2["hashtype"].Value<string>();
+            String str3 = obj2["hashtype"]?.Value<string>() ?? "";
 
             if (str3.ToLower().Equals("xml") || str3.ToLower().Equals("xmlwithcert"))
             {
                 certBase64 = obj2["cert"].Value<string>();
 
 
-                if (obj2["hash"].Type == JTokenType.Array)
+                if (obj2["hash"]?.Type == JTokenType.Array)
                 {
                     SignWithJArray(obj2["hash"].Value<JArray>());
                 }
-                else if (obj2["hash"].Type == JTokenType.String)
+                else if (obj2["hash"]?.Type == JTokenType.String)
                 {
                     SignXMLData(obj2["hash"].Value<string>());
                 }

@@ -146,7 +146,7 @@ namespace sollaVel.Tests
         {
             App.Main.GetHashCode();
             Func<string, string, string, JObject> sign = (hashtype, cert, hash) =>
-                JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s3\",\"hashtype\":\"" + hashtype + "\",\"cert\":\"" + cert + "\",\"hash\":" + hash + "}"));
+                JObject.Parse(Ask("{\"type\":\"SIGN\",\"nonce\":\"s3\",\"hashtype\":\"" + hashtype + "\",\"cert\":\"" + cert + "\"" + (hash == null ? "" : ",\"hash\":" + hash) + "}"));
             string digest = "\"" + Convert.ToBase64String(new byte[20]) + "\"";
             var roots = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
             roots.Open(OpenFlags.ReadOnly);
@@ -157,7 +157,7 @@ namespace sollaVel.Tests
             Assert.StartsWith("Loi ky so:", (string)answer["message"]);
             Assert.Equal("Loi ky so:Can not find private key", (string)sign("xml", notInMyStore, digest)["message"]);
             Assert.Equal("invalid_argument", (string)sign("pdf", Signer.Base64, digest)["result"]);
-            Assert.Equal("invalid_argument", (string)sign("xml", Signer.Base64, "1")["result"]);
+            Assert.Equal("invalid_argument", (string)sign("xml", Signer.Base64, null)["result"]);
         }
     }
 }
