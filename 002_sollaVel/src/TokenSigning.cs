@@ -201,9 +201,7 @@ namespace sollaVel
                     if (tempcert.GetSerialNumberString().ToUpper().Equals(cert.GetSerialNumberString().ToUpper()))
                     {
                         rsaCryptoService = tempcert.GetRSAPrivateKey();
-                        if (rsaCryptoService != null)
-                            break;
-                        throw new Exception("Can not find private key");
+                        break;
                     }
                 }
 

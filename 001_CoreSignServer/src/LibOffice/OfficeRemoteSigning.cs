@@ -32,7 +32,7 @@ namespace Core.SignServer.LibOffice
                     var result = new Dictionary<string, byte[]>();
                     // The digest of the canonical SignedInfo over every part (SHA-256, for its
                     // rsa-sha256 SignatureMethod); digestAlg picks the part digests, as on the server.
-                    OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo =>
+                    OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, OfficeServerSigning.ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo =>
                     {
                         // Callers look the digest up under the key "hash".
                         result.Add("hash", SHA256.HashData(signedInfo));
@@ -64,27 +64,8 @@ namespace Core.SignServer.LibOffice
                     }
 
                     // The SignedInfo that PreSign hashed, with the remote signer's signature as its value.
-                    XmlDocument signatureXml = OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo => signature);
-
-                    // Fixed part name, so each signing replaces the previous signature rather than
-                    // adding another one.
-                    Uri signatureUri = new Uri("/package/services/digital-signature/signature.xml", UriKind.Relative);
-                    if (package.PartExists(signatureUri))
-                    {
-                        package.DeletePart(signatureUri);
-                        // The relationship to the old part goes with it, so a re-sign leaves one.
-                        foreach (PackageRelationship old in package.GetRelationships().Where(r => r.TargetUri == signatureUri).ToList())
-                        {
-                            package.DeleteRelationship(old.Id);
-                        }
-                    }
-
-                    using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
-                    {
-                        signatureXml.Save(stream);
-                    }
-
-                    package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
+                    XmlDocument signatureXml = OfficeServerSigning.CreateSignatureXml(package, partsToSign, relationshipsToSign, chain[0], Utils.SignatureID, OfficeServerSigning.ManifestHashAlgorithm(digestAlg), signPlaceId, signedInfo => signature);
+                    OfficeServerSigning.SaveSignature(package, signatureXml);
                 }
                 return true;
             }
@@ -152,14 +133,6 @@ namespace Core.SignServer.LibOffice
             {
                 throw new Exception("HashFile failed: " + ex.Message, ex);
             }
-        }
-
-        // As on the server: an empty value or "SHA256" selects SHA-256, any other value SHA-1.
-        private static string ManifestHashAlgorithm(string digestAlg)
-        {
-            return string.IsNullOrEmpty(digestAlg) || digestAlg == "SHA256"
-                ? Utils.ManifestHashAlgorithmSha256
-                : Utils.ManifestHashAlgorithmSha1;
         }
 
         // Optional: Save HashObject and certificate info to XML

@@ -28,11 +28,7 @@ namespace Core.SignServer.LibOffice
                     }
 
                     string signatureId = Utils.SignatureID;
-                    // An empty value or "SHA256" selects SHA-256; any other value, including
-                    // "sha256" in lower case, selects SHA-1.
-                    string hashAlg = string.IsNullOrEmpty(digestAlg) || digestAlg == "SHA256"
-                        ? Utils.ManifestHashAlgorithmSha256
-                        : Utils.ManifestHashAlgorithmSha1;
+                    string hashAlg = ManifestHashAlgorithm(digestAlg);
 
                     XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId, signedInfo =>
                     {
@@ -42,26 +38,7 @@ namespace Core.SignServer.LibOffice
                         }
                     });
 
-                    // Same fixed name as in the remote path, so a server signature replaces a
-                    // remote one and the other way round.
-                    Uri signatureUri = new Uri("/package/services/digital-signature/signature.xml", UriKind.Relative);
-                    if (package.PartExists(signatureUri))
-                    {
-                        package.DeletePart(signatureUri);
-                        // The relationship to the old part goes with it, so a re-sign leaves one.
-                        foreach (PackageRelationship old in package.GetRelationships().Where(r => r.TargetUri == signatureUri).ToList())
-                        {
-                            package.DeleteRelationship(old.Id);
-                        }
-                    }
-
-                    using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
-                    {
-                        // The XML is saved as built, with its digests and signature value filled in.
-                        signatureXml.Save(stream);
-                    }
-
-                    package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
+                    SaveSignature(package, signatureXml);
                 }
                 return true;
             }
@@ -69,6 +46,40 @@ namespace Core.SignServer.LibOffice
             {
                 throw new Exception("SignFile failed: " + ex.Message, ex);
             }
+        }
+
+        // An empty value or "SHA256" selects SHA-256; any other value, including "sha256" in lower
+        // case, selects SHA-1. The remote path reads digestAlg the same way.
+        internal static string ManifestHashAlgorithm(string digestAlg)
+        {
+            return string.IsNullOrEmpty(digestAlg) || digestAlg == "SHA256"
+                ? Utils.ManifestHashAlgorithmSha256
+                : Utils.ManifestHashAlgorithmSha1;
+        }
+
+        // Writes the signature part, replacing the previous one, for the server and the remote path.
+        internal static void SaveSignature(Package package, XmlDocument signatureXml)
+        {
+            // Fixed part name, so a server signature replaces a remote one and the other way round,
+            // rather than adding another one.
+            Uri signatureUri = new Uri("/package/services/digital-signature/signature.xml", UriKind.Relative);
+            if (package.PartExists(signatureUri))
+            {
+                package.DeletePart(signatureUri);
+                // The relationship to the old part goes with it, so a re-sign leaves one.
+                foreach (PackageRelationship old in package.GetRelationships().Where(r => r.TargetUri == signatureUri).ToList())
+                {
+                    package.DeleteRelationship(old.Id);
+                }
+            }
+
+            using (Stream stream = package.CreatePart(signatureUri, "application/vnd.openxmlformats-package.digital-signature-xmlsignature+xml").GetStream())
+            {
+                // The XML is saved as built, with its digests and signature value filled in.
+                signatureXml.Save(stream);
+            }
+
+            package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
         }
 
         // Method: Create XML signature structure; sign turns the canonical SignedInfo into the

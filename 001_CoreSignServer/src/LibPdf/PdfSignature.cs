@@ -42,31 +42,7 @@ namespace Core.SignServer.LibPdf
         {
             try
             {
-                var sigAlg = cert.SignatureAlgorithm.FriendlyName;
-                if (!String.IsNullOrEmpty(sigAlg))
-                {
-                    sigAlg = sigAlg.ToLowerInvariant();
-                    if (sigAlg.Contains("sha256"))
-                    {
-                        _hashAlgorithmName = "SHA256";
-                        _hashAlgorithm = SHA256.Create();
-                    }
-                    else if (sigAlg.Contains("sha512"))
-                    {
-                        _hashAlgorithmName = "SHA512";
-                        _hashAlgorithm = SHA512.Create();
-                    }
-                    else if (sigAlg.Contains("sha384"))
-                    {
-                        _hashAlgorithmName = "SHA384";
-                        _hashAlgorithm = SHA384.Create();
-                    }
-                    else
-                    {
-                        _hashAlgorithmName = "SHA1";
-                        _hashAlgorithm = SHA1.Create();
-                    }
-                }
+                UpdateAlgoByName(cert.SignatureAlgorithm.FriendlyName);
             }
             catch (Exception e)
             {
