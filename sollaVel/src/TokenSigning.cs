@@ -5,17 +5,18 @@ using System.Security.Cryptography.X509Certificates;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using sollaVel.Utils;
+using sollaVel.ZALDEZO;
 
 namespace sollaVel
 {
     public class TokenSigning
     {
-        private RSA rsaCryptoService;
+        private RSA privateKey;
         private String certBase64;
         private String certSerial;
-        private String extensionNonce;
+        private String nonce;
         
-        // Callback để gửi phản hồi thay vì StandardStreamOut
+        // Callback để gửi phản hồi
         private Action<string> _responseCallback;
 
         public TokenSigning(Action<string> responseCallback)
@@ -32,98 +33,82 @@ namespace sollaVel
             }
             catch (Exception exception)
             {
-                ErrorLog.LogException(exception, "Loi trong SignWithJArray", "velraRia_ErrorLog.txt");
+                ErrorLog.LogException(exception, "Loi trong SignWithJArray", ZaldezoSign.fileLog);
 
                 if (exception.Message.Contains("cancelled by the user"))
                 {
-                    OpenErrorStandardStreamOut("Huy ky so.", "user_cancelled");
+                    SendError("Huy ky so.", "user_cancelled");
                 }
                 else
                 {
-                    OpenErrorStandardStreamOut("Loi ky so:" + exception.Message, "technical_error");
+                    SendError("Loi ky so:" + exception.Message, "technical_error");
                 }
             }
         }
 
-        public Int32 OpenStandardStreamIn(String str1)
+        public Int32 HandleMessage(String message)
         {
-            if (String.IsNullOrWhiteSpace(str1))
+            if (String.IsNullOrWhiteSpace(message))
                 return 1;
 
-            if (!str1.Contains("type") || !str1.Contains("nonce"))
+            if (!message.Contains("type") || !message.Contains("nonce"))
             {
-                OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
+                SendError("Khong co gia tri.", "invalid_argument");
                 return 1;
             }
 
-            String[] arrayStr = new String[] { "\\" };
-            for (int i = 0; i <= 0; i++)
-            {
-                str1 = str1.Replace(arrayStr[i], string.Empty);
-            }
+            message = message.Replace("\\", string.Empty);
 
-            JObject obj2 = JsonConvert.DeserializeObject<JObject>(str1);
+            JObject request = JsonConvert.DeserializeObject<JObject>(message);
 
-            string str2 = obj2["type"].Value<string>();
-            extensionNonce = obj2["nonce"].Value<string>();
+            string type = request["type"].Value<string>();
+            nonce = request["nonce"].Value<string>();
 
-            if (str2.Contains("CERT"))
+            if (type.Contains("CERT"))
             {
                 GetCertSerial();
                 return 0;
             }
 
-            String str3 = obj2["hashtype"]?.Value<string>() ?? "";
+            String hashType = request["hashtype"]?.Value<string>() ?? "";
 
-            if (str3.ToLower().Equals("xml") || str3.ToLower().Equals("xmlwithcert"))
+            if (hashType.ToLower().Equals("xml") || hashType.ToLower().Equals("xmlwithcert"))
             {
-                certBase64 = obj2["cert"].Value<string>();
+                certBase64 = request["cert"].Value<string>();
 
 
-                if (obj2["hash"]?.Type == JTokenType.Array)
+                if (request["hash"]?.Type == JTokenType.Array)
                 {
-                    SignWithJArray(obj2["hash"].Value<JArray>());
+                    SignWithJArray(request["hash"].Value<JArray>());
                 }
-                else if (obj2["hash"]?.Type == JTokenType.String)
+                else if (request["hash"]?.Type == JTokenType.String)
                 {
-                    SignXMLData(obj2["hash"].Value<string>());
+                    SignXMLData(request["hash"].Value<string>());
                 }
                 else
                 {
-                    OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
+                    SendError("Khong co gia tri.", "invalid_argument");
                     return 1;
                 }
             }
             else
             {
-                OpenErrorStandardStreamOut("Khong co gia tri.", "invalid_argument");
+                SendError("Khong co gia tri.", "invalid_argument");
                 return 1;
             }
             return 0;
         }
 
-        private void OpenErrorStandardStreamOut(String msgdata, String result)
+        private void SendError(String msgdata, String result)
         {
-            String str1 = "{\"api\": 1,\"nonce\": \"";
-            String str2 = "\",\"result\": \"";
-            String str3 = "}";
-
-            String str = str1 + extensionNonce + str2 + result + "\",\"message\": " + JsonConvert.ToString(msgdata) + str3;
-            
-            // Thay thế StandardStreamOut.WriteLine bằng callback
-            _responseCallback.Invoke(str);
+            String response = "{\"api\": 1,\"nonce\": \"" + nonce + "\",\"result\": \"" + result + "\",\"message\": " + JsonConvert.ToString(msgdata) + "}";
+            _responseCallback.Invoke(response);
         }
 
-        private void OpenStandardMessageStreamOut(String message, String result)
+        private void SendResult(String message, String result)
         {
-            String str1 = "{\"api\": 1,\"nonce\": \"";
-            String str2 = "\",\"result\": \"";
-            String str3 = "}";
-
-            String str = str1 + extensionNonce + str2 + result + "\"," + message + str3;
-            
-            // Thay thế StandardStreamOut.WriteLine bằng callback
-            _responseCallback.Invoke(str);
+            String response = "{\"api\": 1,\"nonce\": \"" + nonce + "\",\"result\": \"" + result + "\"," + message + "}";
+            _responseCallback.Invoke(response);
         }
 
         private void SelectCertificate()
@@ -159,7 +144,7 @@ namespace sollaVel
             }
             catch (Exception ex)
             {
-                ErrorLog.LogException(ex, "Loi trong SelectCertificate", "velraRia_ErrorLog.txt");
+                ErrorLog.LogException(ex, "Loi trong SelectCertificate", ZaldezoSign.fileLog);
                 throw;
             }
         }
@@ -175,22 +160,22 @@ namespace sollaVel
             {
                 if (exc.Message.Contains("cancelled by the user"))
                 {
-                    OpenErrorStandardStreamOut("Huy ky so.", "user_cancelled");
+                    SendError("Huy ky so.", "user_cancelled");
                 }
                 else
                 {
-                    OpenErrorStandardStreamOut("Loi lay chung thu: " + exc.Message, "technical_error");
+                    SendError("Loi lay chung thu: " + exc.Message, "technical_error");
                 }
                 return;
             }
-            OpenStandardMessageStreamOut("\"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
+            SendResult("\"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
         }
 
         private void GetPrivateKey(string certBase64Input) //Ky tren host
         {
             try
             {
-                rsaCryptoService = null;
+                privateKey = null;
                 X509Certificate cert = new X509Certificate(Convert.FromBase64String(certBase64Input));
 
                 //Co sau bang mo khoa cua chung thu so su dung can bang tim duoc chung thu so dung
@@ -200,18 +185,18 @@ namespace sollaVel
                 {
                     if (tempcert.GetSerialNumberString().ToUpper().Equals(cert.GetSerialNumberString().ToUpper()))
                     {
-                        rsaCryptoService = tempcert.GetRSAPrivateKey();
+                        privateKey = tempcert.GetRSAPrivateKey();
                         break;
                     }
                 }
 
                 store.Close();
-                if (rsaCryptoService == null)
+                if (privateKey == null)
                     throw new Exception("Can not find private key");
             }
             catch (Exception ex)
             {
-                ErrorLog.LogException(ex, "Loi trong GetPrivateKey", "velraRia_ErrorLog.txt");
+                ErrorLog.LogException(ex, "Loi trong GetPrivateKey", ZaldezoSign.fileLog);
                 throw;
             }
 
@@ -230,16 +215,16 @@ namespace sollaVel
 
                     //Ky tren host
                     byte[] data = Convert.FromBase64String(hashString);
-                    var sig = Convert.ToBase64String(rsaCryptoService.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+                    var sig = Convert.ToBase64String(privateKey.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
                     arraySignature.Add(sig);
                 }
 
-                OpenStandardMessageStreamOut("\"signature\":" + ((Object)arraySignature).ToString().Replace("\r\n", string.Empty) + ", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
+                SendResult("\"signature\":" + arraySignature.ToString().Replace("\r\n", string.Empty) + ", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
 
             }
             catch (Exception ex)
             {
-                ErrorLog.LogException(ex, "Loi trong SignXmlArray", "velraRia_ErrorLog.txt");
+                ErrorLog.LogException(ex, "Loi trong SignXmlArray", ZaldezoSign.fileLog);
                 throw;
             }
         }
@@ -253,20 +238,20 @@ namespace sollaVel
 
                 //Ky tren host
                 byte[] data = Convert.FromBase64String(hash);
-                var rs = rsaCryptoService.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
-                OpenStandardMessageStreamOut("\"signature\":\"" + Convert.ToBase64String(rs) + "\", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
+                var rs = privateKey.SignHash(data, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+                SendResult("\"signature\":\"" + Convert.ToBase64String(rs) + "\", \"cert\":\"" + certBase64 + "\", \"serial\": \"" + certSerial + "\"", "ok");
 
             }
             catch (Exception ex)
             {
-                ErrorLog.LogException(ex, "Loi trong SignXMLData", "velraRia_ErrorLog.txt");
+                ErrorLog.LogException(ex, "Loi trong SignXMLData", ZaldezoSign.fileLog);
                 if (ex.Message.Contains("cancelled by the user"))
                 {
-                    OpenErrorStandardStreamOut("Huy ky so.", "user_cancelled");
+                    SendError("Huy ky so.", "user_cancelled");
                 }
                 else
                 {
-                    OpenErrorStandardStreamOut("Loi ky so:" + ex.Message, "technical_error");
+                    SendError("Loi ky so:" + ex.Message, "technical_error");
                 }
             }
         }

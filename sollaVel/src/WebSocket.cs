@@ -58,7 +58,7 @@ namespace sollaVel
                         res => socket.Send(res)
                     );
 
-                    signTool.OpenStandardStreamIn(message);
+                    signTool.HandleMessage(message);
                 };
 
                 socket.OnError = ex =>
