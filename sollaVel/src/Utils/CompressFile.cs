@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using System.Xml;
 using System.Xml.Serialization;
 
 namespace sollaVel.Utils
@@ -87,7 +86,7 @@ namespace sollaVel.Utils
                 var serializer = new XmlSerializer(typeof(T));
                 using (TextReader reader = new StringReader(inputString))
                 {
-                    return (T)Convert.ChangeType((T)serializer.Deserialize(reader), typeof(T));
+                    return (T)serializer.Deserialize(reader);
                 }
             }
             catch (Exception)
@@ -121,8 +120,6 @@ namespace sollaVel.Utils
         }
         public static string GenerateXML(object o)
         {
-            StringWriter stringwriter = new StringWriter();
-            XmlTextWriter writer = null;
             string StringOutput = "";
             try
             {
@@ -136,12 +133,6 @@ namespace sollaVel.Utils
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
-            }
-            finally
-            {
-                stringwriter.Close();
-                if (writer != null)
-                    writer.Close();
             }
             return StringOutput;
         }

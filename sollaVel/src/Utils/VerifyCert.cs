@@ -33,9 +33,9 @@ namespace sollaVel.Utils
         /// <summary>
         /// Kiểm tra tình trạng của CKS
         /// </summary>
-        /// <param name="_Cert">Chứng thư số</param>
+        /// <param name="cert">Chứng thư số</param>
         /// <returns>Trạng thái</returns>
-        public static CertificateStatus VerifyCRL(X509Certificate2 _Cert)
+        public static CertificateStatus VerifyCRL(X509Certificate2 cert)
         {
             // Online revocation is checked for every element except the root. AllFlags stops Build
             // from failing on chain errors, but those errors are still listed in ChainStatus.
@@ -51,51 +51,51 @@ namespace sollaVel.Utils
             };
 
             // The Build result is ignored; only ChainStatus is read below.
-            chain.Build(_Cert);
+            chain.Build(cert);
 
             // The current user's Disallowed store is treated as a local revocation list.
             // Membership alone is enough to report Revoked.
             X509Store crlStore = new X509Store(StoreName.Disallowed, StoreLocation.CurrentUser);
             crlStore.Open(OpenFlags.ReadWrite);
 
-            bool isExist = crlStore.Certificates.Contains(_Cert);
+            bool isDisallowed = crlStore.Certificates.Contains(cert);
             crlStore.Close();
 
-            bool in_vietnam_ra = false;
-            bool in_unknow = false;
+            bool isRevoked = false;
+            bool isUnknown = false;
 
-            X509ChainStatus[] arrstatus = chain.ChainStatus;
+            X509ChainStatus[] chainStatus = chain.ChainStatus;
             // The loop stops at the first Revoked or Cyclic/RevocationStatusUnknown entry, so at
             // most one flag is set.
-            foreach (X509ChainStatus ch_status in arrstatus)
+            foreach (X509ChainStatus status in chainStatus)
             {
-                if (ch_status.Status == X509ChainStatusFlags.Revoked)
+                if (status.Status == X509ChainStatusFlags.Revoked)
                 {
-                    in_vietnam_ra = true;
+                    isRevoked = true;
                     break;
                 }
-                else if (ch_status.Status == X509ChainStatusFlags.Cyclic || ch_status.Status == X509ChainStatusFlags.RevocationStatusUnknown)
+                else if (status.Status == X509ChainStatusFlags.Cyclic || status.Status == X509ChainStatusFlags.RevocationStatusUnknown)
                 {
-                    in_unknow = true;
+                    isUnknown = true;
                     break;
                 }
             }
 
             //Nếu kiểm tra CRL không có lỗi -> hợp lệ
-            if (_Cert.Verify() && !isExist)
+            if (cert.Verify() && !isDisallowed)
                 return CertificateStatus.Good;
             else
             {
                 // Only reached when Verify() fails or the cert is in Disallowed. The checks run in
                 // order: empty status and not Disallowed → Good, Disallowed or revoked → Revoked,
                 // cyclic or unknown → Unknown, anything else → Fail.
-                if (arrstatus.Length == 0 && !isExist)
+                if (chainStatus.Length == 0 && !isDisallowed)
                     return CertificateStatus.Good;
 
-                if (isExist || in_vietnam_ra)
+                if (isDisallowed || isRevoked)
                     return CertificateStatus.Revoked;
 
-                if (in_unknow)
+                if (isUnknown)
                     return CertificateStatus.Unknown;
                 return CertificateStatus.Fail;
             }
