@@ -26,14 +26,12 @@ namespace sollaVel.ZALDEZO
             try
             {
 
-                XmlElement xmlSgnaturePropertiesElement = null;
+                XmlElement signaturePropertiesElement = null;
 
                 //Gan gia tri mac dinh cho xmlSigned
                 xmlSigned = document.OuterXml;
 
-                RSA privKey;
-
-                privKey = RSACertificateExtensions.GetRSAPrivateKey(cert);
+                RSA privKey = cert.GetRSAPrivateKey();
 
                 // Whitespace must be preserved before signing. Otherwise a re-parse of the output
                 // would canonicalize differently and the digest would no longer match.
@@ -59,9 +57,9 @@ namespace sollaVel.ZALDEZO
                     SigningKey = privKey
                 };
 
-                Signature XMLSignature = signedXml.Signature;
+                Signature signature = signedXml.Signature;
 
-                XMLSignature.Id = sigId;
+                signature.Id = sigId;
 
                 Reference reference = new Reference();
 
@@ -72,7 +70,7 @@ namespace sollaVel.ZALDEZO
 
                 XmlDsigEnvelopedSignatureTransform env = new XmlDsigEnvelopedSignatureTransform();
                 reference.AddTransform(env);
-                XMLSignature.SignedInfo.AddReference(reference);
+                signature.SignedInfo.AddReference(reference);
 
                 KeyInfo keyInfo = new KeyInfo();
                 // KeyInfo carries both the raw RSA public key and the X509 data with the subject
@@ -85,11 +83,11 @@ namespace sollaVel.ZALDEZO
 
                 keyInfo.AddClause(keyInfoData);
 
-                XMLSignature.KeyInfo = keyInfo;
+                signature.KeyInfo = keyInfo;
 
-                xmlSgnaturePropertiesElement = document.CreateElement("SignatureProperties");
+                signaturePropertiesElement = document.CreateElement("SignatureProperties");
 
-                xmlSgnaturePropertiesElement.SetAttribute("Id", sigIdProperty);
+                signaturePropertiesElement.SetAttribute("Id", sigIdProperty);
 
                 DataObject dataObject = new DataObject();
 
@@ -103,19 +101,19 @@ namespace sollaVel.ZALDEZO
 
                 XmlElement signaturePropertyElement = document.CreateElement("SignatureProperty");
 
-                // Points at the Signature Id. It must match the sigId given to XMLSignature.Id
+                // Points at the Signature Id. It must match the sigId given to signature.Id
                 // above.
                 signaturePropertyElement.SetAttribute("Target", "#" + sigId);
 
                 signaturePropertyElement.AppendChild(signingTimeElement);
 
-                xmlSgnaturePropertiesElement.AppendChild(signaturePropertyElement);
+                signaturePropertiesElement.AppendChild(signaturePropertyElement);
 
                 // SelectNodes(".") wraps the single element as the XmlNodeList that
                 // DataObject.Data expects.
-                dataObject.Data = xmlSgnaturePropertiesElement.SelectNodes(".");
+                dataObject.Data = signaturePropertiesElement.SelectNodes(".");
 
-                XMLSignature.AddObject(dataObject);
+                signature.AddObject(dataObject);
 
                 signedXml.ComputeSignature();
 
@@ -412,29 +410,29 @@ namespace sollaVel.ZALDEZO
             // Otherwise the hash covers the bare form.
             hashingData = hashingData.Replace("<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\">", "<SignedInfo xmlns=\"http://www.w3.org/2000/09/xmldsig#\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">");
 
-            return encodeData(Encoding.UTF8.GetBytes(hashingData), digestAlgorithm);
+            return hashData(Encoding.UTF8.GetBytes(hashingData), digestAlgorithm);
 
         }
         /// <summary>
-        /// Ham ma hoa don vi thong diep
+        /// Ham bam don vi thong diep
         /// </summary>
-        /// <param name="orginalData">Don vi thong diep</param>
+        /// <param name="originalData">Don vi thong diep</param>
         /// <param name="algorithm">SHA1 hoac SHA256</param>
-        /// <returns>Tra ve gia tri da ma hoa</returns>
-        private static byte[] encodeData(byte[] orginalData, string algorithm)
+        /// <returns>Tra ve gia tri da duoc bam</returns>
+        private static byte[] hashData(byte[] originalData, string algorithm)
         {
-            byte[] encordData = null;
-            if (Utils.CONST.HASH_ALGORITHM_SHA1.Equals(algorithm))
+            byte[] hashedData = null;
+            if (CONST.HASH_ALGORITHM_SHA1.Equals(algorithm))
             {
                 SHA1Managed sha1 = new SHA1Managed();
-                encordData = sha1.ComputeHash(orginalData);
+                hashedData = sha1.ComputeHash(originalData);
             }
-            else if (Utils.CONST.HASH_ALGORITHM_SHA256.Equals(algorithm))
+            else if (CONST.HASH_ALGORITHM_SHA256.Equals(algorithm))
             {
                 SHA256Managed sha256 = new SHA256Managed();
-                encordData = sha256.ComputeHash(orginalData);
+                hashedData = sha256.ComputeHash(originalData);
             }
-            return encordData;
+            return hashedData;
         }
 
         /// <summary>
@@ -454,7 +452,7 @@ namespace sollaVel.ZALDEZO
                 throw new Exception("Cannot find Signature element");
             }
             XmlNodeList childNodes = nodes.Item(nodes.Count - 1).ChildNodes;
-            XmlNode sighHashNode = null;
+            XmlNode signatureValueNode = null;
             for (int i = 0; i < childNodes.Count; i++)
             {
                 XmlNode node = childNodes.Item(i);
@@ -462,13 +460,13 @@ namespace sollaVel.ZALDEZO
                 // name such as ds:SignatureValue does not.
                 if ("SignatureValue".Equals(node.Name))
                 {
-                    sighHashNode = node;
+                    signatureValueNode = node;
                     break;
                 }
             }
-            if (sighHashNode != null)
+            if (signatureValueNode != null)
             {
-                sighHashNode.InnerText = signHash;
+                signatureValueNode.InnerText = signHash;
                 // InnerXml leaves out the XML declaration if one is present.
                 return Encoding.UTF8.GetBytes(xmlDocument.InnerXml);
             }
