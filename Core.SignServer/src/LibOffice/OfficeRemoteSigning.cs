@@ -12,7 +12,7 @@ namespace Core.SignServer.LibOffice
 {
     public class OfficeRemoteSigning
     {
-        // Method 1: Calculate hash of the document (to send to remote signing server)
+        // Calculate hash of the document (to send to remote signing server)
         public static Dictionary<string, byte[]> PreSign(string filePath, IList<X509Certificate2> chain, string signPlaceId = null, string digestAlg = "")
         {
             try
@@ -49,7 +49,7 @@ namespace Core.SignServer.LibOffice
             }
         }
 
-        // Method 2: Attach signature to the document (after signing hash on remote server)
+        // Attach signature to the document (after signing hash on remote server)
         public static bool PostSign(string filePath, byte[] signature, IList<X509Certificate2> chain, string signPlaceId = null, string digestAlg = "")
         {
             try
@@ -75,7 +75,7 @@ namespace Core.SignServer.LibOffice
             }
         }
 
-        // Method 3: Sign file using HashObject (with remote signature)
+        // Sign file using HashObject (with remote signature)
         public static bool SignFile(object hashObject, string certBase64, string signatureBase64, string digestAlg)
         {
             try
@@ -102,7 +102,7 @@ namespace Core.SignServer.LibOffice
             }
         }
 
-        // Method 4: Hash file and optionally save to XML
+        // Hash file and optionally save to XML
         public static HashObject HashFile(string certBase64, string filePath, string signPlaceId, string pathFileXml, string digestAlg)
         {
             try

@@ -12,8 +12,8 @@ namespace Core.SignServer.LibOffice
 {
     public class OfficeServerSigning
     {
-        // Method: Sign file with specified certificate
-        public static bool SignFile(string filePath, X509Certificate2 Cert, string signPlaceId = null, string digestAlg = "")
+        // Sign file with specified certificate
+        public static bool SignFile(string filePath, X509Certificate2 cert, string signPlaceId = null, string digestAlg = "")
         {
             try
             {
@@ -30,9 +30,9 @@ namespace Core.SignServer.LibOffice
                     string signatureId = Utils.SignatureID;
                     string hashAlg = ManifestHashAlgorithm(digestAlg);
 
-                    XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, Cert, signatureId, hashAlg, signPlaceId, signedInfo =>
+                    XmlDocument signatureXml = CreateSignatureXml(package, partsToSign, relationshipsToSign, cert, signatureId, hashAlg, signPlaceId, signedInfo =>
                     {
-                        using (RSA key = Cert.GetRSAPrivateKey())
+                        using (RSA key = cert.GetRSAPrivateKey())
                         {
                             return key.SignData(signedInfo, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                         }
@@ -82,7 +82,7 @@ namespace Core.SignServer.LibOffice
             package.CreateRelationship(signatureUri, TargetMode.Internal, "http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/signature");
         }
 
-        // Method: Create XML signature structure; sign turns the canonical SignedInfo into the
+        // Create XML signature structure; sign turns the canonical SignedInfo into the
         // signature value (rsa-sha256), here with the certificate's key, in OfficeRemoteSigning by
         // whoever holds it.
         internal static XmlDocument CreateSignatureXml(Package package, List<Uri> partsToSign, List<PackageRelationshipSelector> relationshipsToSign, X509Certificate2 cert, string signatureID, string manifestHashAlgorithm, string signPlaceId, Func<byte[], byte[]> sign)
@@ -107,7 +107,7 @@ namespace Core.SignServer.LibOffice
             signatureMethod.SetAttribute("Algorithm", "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
             signedInfo.AppendChild(signatureMethod);
 
-            // References for each part (simplified)
+            // References for each part
             foreach (Uri partUri in partsToSign)
             {
                 XmlElement reference = doc.CreateElement("Reference", "http://www.w3.org/2000/09/xmldsig#");

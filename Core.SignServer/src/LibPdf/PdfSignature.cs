@@ -121,11 +121,11 @@ namespace Core.SignServer.LibPdf
             PdfStamper stp;
 
             PdfReader reader = new PdfReader(sourceContent);
-            FileStream _tempFs = null;
+            FileStream tempFs = null;
 
             try
             {
-                _tempFs = new FileStream(tempFile, FileMode.Create, FileAccess.Write);
+                tempFs = new FileStream(tempFile, FileMode.Create, FileAccess.Write);
             }
             catch (Exception e)
             {
@@ -135,12 +135,12 @@ namespace Core.SignServer.LibPdf
             
             try
             {
-                stp = PdfStamper.CreateSignature(reader, _tempFs, '\0', null, true);
+                stp = PdfStamper.CreateSignature(reader, tempFs, '\0', null, true);
             }
             catch (Exception e)
             {
                 reader.Close();
-                _tempFs.Close();
+                tempFs.Close();
                 throw e;
             }
             PdfSignatureAppearance sap = stp.SignatureAppearance;
@@ -159,7 +159,7 @@ namespace Core.SignServer.LibPdf
             catch(ArgumentException e)
             {
                 reader.Close();
-                _tempFs.Close();
+                tempFs.Close();
                 throw new DuplicateSignatureException(e);
             }
 
@@ -169,7 +169,7 @@ namespace Core.SignServer.LibPdf
             var bf = BaseFont.CreateFont(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), "times.ttf"), "Identity-H", false);
             Font font = new Font(bf, 10, Font.NORMAL, BaseColor.RED);
             Font font2 = new Font(bf, 11, Font.NORMAL, BaseColor.BLACK);
-            PdfTemplate _template = sap.GetLayer(2);
+            PdfTemplate template = sap.GetLayer(2);
 
             string txt;
             if (companyName == "KH")
@@ -193,11 +193,11 @@ namespace Core.SignServer.LibPdf
                 fontSize = ColumnText.FitText(font, txt, sigRect, 10, sap.RunDirection);
             }
 
-            ColumnText ct2 = new ColumnText(_template);
+            ColumnText ct2 = new ColumnText(template);
             ct2.RunDirection = sap.RunDirection;
             ct2.SetSimpleColumn(new Phrase("Signature Valid", font2), area.Left, area.Bottom, area.Right, area.Top, fontSize, Element.ALIGN_LEFT);
             ct2.Go();
-            ColumnText ct = new ColumnText(_template);
+            ColumnText ct = new ColumnText(template);
             ct.RunDirection = sap.RunDirection;
             ct.SetSimpleColumn(new Phrase(txt, font), area.Left, area.Bottom, area.Right, area.Top, fontSize, Element.ALIGN_LEFT);
             ct.Go();
@@ -208,23 +208,23 @@ namespace Core.SignServer.LibPdf
 
             //draw the border
             #region border
-            _template.SetRGBColorStroke(255, 0, 0);
-            _template.SetLineWidth(1f);
-            _template.Rectangle(rect.Left, rect.Bottom, rect.Width, rect.Height);
-            _template.Stroke();
+            template.SetRGBColorStroke(255, 0, 0);
+            template.SetLineWidth(1f);
+            template.Rectangle(rect.Left, rect.Bottom, rect.Width, rect.Height);
+            template.Stroke();
             #endregion
 
             #region image
             PdfGState gState = new PdfGState();
             gState.FillOpacity = 0.6f;
-            _template.SetGState(gState);
+            template.SetGState(gState);
 
 
             // Show a small icon for the valid checkmark
             var img = iTextSharp.text.Image.GetInstance(Convert.FromBase64String(VALID_IMG));
             img.ScaleToFit(50, 35);
             img.SetAbsolutePosition(2, 30);
-            _template.AddImage(img);
+            template.AddImage(img);
             #endregion
             #endregion
 
@@ -234,7 +234,7 @@ namespace Core.SignServer.LibPdf
             try
             {
                 reader.Close();
-                _tempFs.Close();
+                tempFs.Close();
             }
             catch (Exception e)
             {
@@ -247,20 +247,19 @@ namespace Core.SignServer.LibPdf
         {
             PdfReader reader = new PdfReader(tempFile);
 
-            PdfDictionary VerifyField = reader.AcroFields.GetSignatureDictionary(fieldName);
-            if (VerifyField == null)
+            PdfDictionary signatureDictionary = reader.AcroFields.GetSignatureDictionary(fieldName);
+            if (signatureDictionary == null)
             {
                 reader.Close();
                 throw new Exception("No field");
             }
 
             #region Setting reference parameter
-            PdfArray b = VerifyField.GetAsArray(PdfName.BYTERANGE);
-            long[] gaps = b.AsLongArray();
+            PdfArray byteRange = signatureDictionary.GetAsArray(PdfName.BYTERANGE);
+            long[] gaps = byteRange.AsLongArray();
             #endregion
 
-            #region Improve
-            if (b.Size != 4 || gaps[0] != 0)
+            if (byteRange.Size != 4 || gaps[0] != 0)
             {
                 reader.Close();
                 throw new Exception("PreSign: Single exclusion space supported");
@@ -280,15 +279,14 @@ namespace Core.SignServer.LibPdf
 
             var pkcs7 = new PdfPKCS7(null, chainCer.ToArray(), _hashAlgorithmName, false);
             var hash = DigestAlgorithms.Digest(raSource, _hashAlgorithmName);
-            var sh = pkcs7.getAuthenticatedAttributeBytes(hash, null, null, CryptoStandard.CMS);
-            var extSignature = _hashAlgorithm.ComputeHash(sh);
+            var authenticatedAttributes = pkcs7.getAuthenticatedAttributeBytes(hash, null, null, CryptoStandard.CMS);
+            var extSignature = _hashAlgorithm.ComputeHash(authenticatedAttributes);
             reader.Close();
             return new Dictionary<string, byte[]>()
             {
                 { "ForSave", hash },
                 { "ForSign", extSignature }
             };
-            #endregion
         }
 
         public PDFSignedFile InsertSignature(byte[] tempContent, byte[] hash, byte[] signature, 
@@ -303,18 +301,18 @@ namespace Core.SignServer.LibPdf
 
                 AcroFields fields = reader.AcroFields;
 
-                PdfDictionary VerifyField = fields.GetSignatureDictionary(fieldName);
-                if (VerifyField == null)
+                PdfDictionary signatureDictionary = fields.GetSignatureDictionary(fieldName);
+                if (signatureDictionary == null)
                     throw new Exception("No field");
 
                 if (!fields.SignatureCoversWholeDocument(fieldName))
                     throw new Exception("Not the last signature");
 
                 #region Set reference parameter
-                PdfArray b = VerifyField.GetAsArray(PdfName.BYTERANGE);
-                long[] gaps = b.AsLongArray();
+                PdfArray byteRange = signatureDictionary.GetAsArray(PdfName.BYTERANGE);
+                long[] gaps = byteRange.AsLongArray();
 
-                if (b.Size != 4 || gaps[0] != 0)
+                if (byteRange.Size != 4 || gaps[0] != 0)
                     throw new DocumentException("Single exclusion space supported");
                 #endregion
 
@@ -342,29 +340,29 @@ namespace Core.SignServer.LibPdf
                 if (spaceAvailable < encodedSig.Length)
                     throw new DocumentException("Not enough space");
 
-                MemoryStream _result = new MemoryStream();
+                MemoryStream result = new MemoryStream();
 
-                StreamUtil.CopyBytes(readerSource, 0, gaps[1] + 1, _result);
+                StreamUtil.CopyBytes(readerSource, 0, gaps[1] + 1, result);
 
                 var paddingWithPrefixLength = new ByteBuffer(spaceAvailable * 2);
 
                 foreach (byte bt in encodedSig)
                     paddingWithPrefixLength.AppendHex(bt);
 
-                int _padding = (spaceAvailable - encodedSig.Length) * 2;
-                for (int i = 0; i < _padding; i++)
-                    paddingWithPrefixLength.Append((byte)48);
+                int padding = (spaceAvailable - encodedSig.Length) * 2;
+                for (int i = 0; i < padding; i++)
+                    paddingWithPrefixLength.Append((byte)'0');
 
-                paddingWithPrefixLength.WriteTo(_result);
+                paddingWithPrefixLength.WriteTo(result);
 
-                StreamUtil.CopyBytes(readerSource, gaps[2] - 1, gaps[3] + 1, _result);
+                StreamUtil.CopyBytes(readerSource, gaps[2] - 1, gaps[3] + 1, result);
 
-                _result.Close();
+                result.Close();
                 paddingWithPrefixLength.Close();
                 reader.Close();
 
                 var pdfFile = new PDFSignedFile();
-                pdfFile.Content = _result.ToArray();
+                pdfFile.Content = result.ToArray();
 
                 return pdfFile;
             }

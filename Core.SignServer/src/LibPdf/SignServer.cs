@@ -23,7 +23,7 @@ namespace Core.SignServer.LibPdf
 {
     public class PdfSigner
     {
-        public static Core.SignServer.Common.PDFSignedFile SignFile(string sourcePath, X509Certificate2 cert,
+        public static PDFSignedFile SignFile(string sourcePath, X509Certificate2 cert,
             SignatureInfo sigInfo, string signFieldName, DateTime signDate, string companyName)
         {
             var chain = Convert.ToBase64String(cert.RawData);
@@ -61,7 +61,7 @@ namespace Core.SignServer.LibPdf
             return InsertSignature(hashObject.RandomID, signature);
         }
 
-        public static Core.SignServer.Common.PDFSignedFile SignFile(byte[] content, X509Certificate2 cert,
+        public static PDFSignedFile SignFile(byte[] content, X509Certificate2 cert,
             SignatureInfo sigInfo, string signFieldName, DateTime signDate, string companyName)
         {
             var chain = Convert.ToBase64String(cert.RawData);
@@ -152,9 +152,8 @@ namespace Core.SignServer.LibPdf
             }
 
             //Process create hash
-            Dictionary<string, byte[]> dict = new Dictionary<string, byte[]>();
             string hashAlgorithmName;
-            dict = pdfSignature.CreateHash(sourceContent, fileName, signFieldName, cert, sigInfo, signDate, companyName, out hashAlgorithmName);
+            Dictionary<string, byte[]> dict = pdfSignature.CreateHash(sourceContent, fileName, signFieldName, cert, sigInfo, signDate, companyName, out hashAlgorithmName);
 
 
             //Init result
@@ -206,7 +205,7 @@ namespace Core.SignServer.LibPdf
         }
 
         /// return signed pdf byte array
-        public static Core.SignServer.Common.PDFSignedFile InsertSignature(string key, byte[] externalSignature)
+        public static PDFSignedFile InsertSignature(string key, byte[] externalSignature)
         {
             //Get info from saved file
             string fileName = GetTempFilePath(key, ".pdf");
@@ -242,7 +241,7 @@ namespace Core.SignServer.LibPdf
 
             PdfSignature pdfSignature = new PdfSignature();
 
-            Core.SignServer.Common.PDFSignedFile result = pdfSignature.InsertSignature(
+            PDFSignedFile result = pdfSignature.InsertSignature(
                 tempContent, hash, externalSignature, new List<X509Certificate2>() { cert }, signDate, info.signFieldName);
 
             //Delete file after using
