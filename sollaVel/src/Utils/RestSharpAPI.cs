@@ -33,7 +33,7 @@ namespace sollaVel.Utils
 
                 var response = restClient.Execute<object>(request);
                 // Status, error and the full body of every attempt go to the debug log.
-                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "[1] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
+                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDebug, "[1] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
 
                 if (response.Content != null && response.StatusCode == HttpStatusCode.OK)
                 {
@@ -41,7 +41,7 @@ namespace sollaVel.Utils
                 }
 
                 response = restClient.Execute<object>(request);
-                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "[2] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
+                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDebug, "[2] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
 
                 if (response.Content != null && response.StatusCode == HttpStatusCode.OK)
                 {
@@ -55,7 +55,7 @@ namespace sollaVel.Utils
                 }
 
                 response = restClient.Execute<object>(request);
-                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDeBug, "[3] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
+                ErrorLog.WriteToErrorLog(ZaldezoSign.fileLogDebug, "[3] response download: " + JsonConvert.SerializeObject(new { response.StatusCode, response.ErrorMessage, response.Content }, Formatting.Indented), "", "Debug ");
 
                 if (response.Content != null && response.StatusCode == HttpStatusCode.OK)
                 {

@@ -156,7 +156,7 @@ namespace sollaVel.ZALDEZO
         }
 
         public static string fileLog = "velraRia_ErrorLog.txt";
-        public static string fileLogDeBug = "velraRia_DebugLog.txt";
+        public static string fileLogDebug = "velraRia_DebugLog.txt";
         /// <summary>
         /// Field separator for the metadata line built by TaoGiaoDichToKhai. A value that itself
         /// contains a backtick would shift every later field.
@@ -476,11 +476,11 @@ namespace sollaVel.ZALDEZO
         /// Expects base64 DER certificate text. It returns null on bad input, and an empty string
         /// also ends in that path.
         /// </summary>
-        public static X509Certificate GetX509Cert(string CertStr)
+        public static X509Certificate GetX509Cert(string certBase64)
         {
             try
             {
-                X509Certificate x509Cert = new X509Certificate(Convert.FromBase64String(CertStr));
+                X509Certificate x509Cert = new X509Certificate(Convert.FromBase64String(certBase64));
                 return x509Cert;
             }
             catch (Exception e)
