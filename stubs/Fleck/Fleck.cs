@@ -45,7 +45,9 @@ namespace Fleck
 
         public void Start(Action<IWebSocketConnection> config)
         {
-            server.AddWebSocketService<Connection>("/", connection => config(connection));
+            // Like Fleck, no extension is agreed: compressed, every answer after a connection's first
+            // reached Node's client empty.
+            server.AddWebSocketService<Connection>("/", connection => { connection.IgnoreExtensions = true; config(connection); });
             server.Start();
         }
 
