@@ -183,7 +183,7 @@ namespace sollaVel.ZALDEZO
                 };
                 noiDung.ThongTinZALDEZO = bhxhZaldeZo;
 
-                BaoHiemDienTuThongTinDonVi dt = new BaoHiemDienTuThongTinDonVi
+                BaoHiemDienTuThongTinDonVi donVi = new BaoHiemDienTuThongTinDonVi
                 {
                     TenDoiTuong = thongTinToChuc.ten_to_chuc,
                     MaSoBHXH = thongTinToChuc.ma_don_vi,
@@ -193,7 +193,7 @@ namespace sollaVel.ZALDEZO
                     DienThoai = thongTinToChuc.dien_thoai,
                     CoQuanQuanLy = thongTinToChuc.ma_cqql
                 };
-                noiDung.ThongTinDonVi = dt;
+                noiDung.ThongTinDonVi = donVi;
 
                 BaoHiemDienTuThongTinHoSo hoso = new BaoHiemDienTuThongTinHoSo
                 {
