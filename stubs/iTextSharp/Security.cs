@@ -14,14 +14,16 @@ namespace iTextSharp.text.pdf.security
         {
         }
 
+        // The package writes a signingTime among the signed attributes, and its overloads of these shapes take
+        // it from the clock at each call; both take SignDate here, so the attributes written are the ones signed.
         public byte[] getAuthenticatedAttributeBytes(byte[] secondDigest, byte[] ocsp, ICollection<byte[]> crlBytes, CryptoStandard sigtype)
         {
-            return GetAuthenticatedAttributeBytes(secondDigest, ocsp, crlBytes, sigtype);
+            return GetAuthenticatedAttributeBytes(secondDigest, SignDate, ocsp);
         }
 
         public byte[] GetEncodedPKCS7(byte[] secondDigest, ITsaClient tsaClient, byte[] ocsp, ICollection<byte[]> crlBytes, CryptoStandard sigtype)
         {
-            return GetEncodedPkcs7(secondDigest, tsaClient, ocsp, crlBytes, sigtype);
+            return GetEncodedPkcs7(secondDigest, SignDate, tsaClient, ocsp);
         }
     }
 

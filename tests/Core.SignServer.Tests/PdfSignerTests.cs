@@ -58,6 +58,7 @@ namespace Core.SignServer.Tests
             var hash = PdfSigner.SignToolDefaultLocation(pdf, Convert.ToBase64String(cert.RawData), "0101234567", "Công ty Ví dụ");
             using RSA key = cert.GetRSAPrivateKey();
             byte[] signature = key.SignHash(Convert.FromBase64String(hash.HashValue), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            Thread.Sleep(1100); // the key holder takes time: the clock's second changes before the signature comes back
             var signed = PdfSigner.InsertSignature(hash.RandomID, signature);
 
             Assert.Equal(pdf, hash.FilePath);

@@ -278,6 +278,7 @@ namespace Core.SignServer.LibPdf
             RASInputStream raSource = new RASInputStream(new RandomAccessSourceFactory().CreateRanged(readerSource, gaps));
 
             var pkcs7 = new PdfPKCS7(null, chainCer.ToArray(), _hashAlgorithmName, false);
+            pkcs7.SignDate = signDate;
             var hash = DigestAlgorithms.Digest(raSource, _hashAlgorithmName);
             var authenticatedAttributes = pkcs7.getAuthenticatedAttributeBytes(hash, null, null, CryptoStandard.CMS);
             var extSignature = _hashAlgorithm.ComputeHash(authenticatedAttributes);
@@ -329,6 +330,7 @@ namespace Core.SignServer.LibPdf
                 IRandomAccessSource readerSource = reader.SafeFile.CreateSourceView();
 
                 var pk7 = new PdfPKCS7(null, chainCer.ToArray(), _hashAlgorithmName, false);
+                pk7.SignDate = signDate;
                 pk7.SetExternalDigest(signature, null, _signAlgo);
 
                 var encodedSig = pk7.GetEncodedPKCS7(hash, null, null, null, CryptoStandard.CMS);
